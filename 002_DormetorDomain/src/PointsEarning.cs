@@ -25,7 +25,7 @@ public static class PointsEarningCalculator
     /// <remarks>
     /// Model:
     ///
-    ///   1. The first active <see cref="EarnRuleType.Base"/> rule's
+    ///   1. The first active <see cref="EarnRuleType.BaseRate"/> rule's
     ///      <see cref="EarnRule.DollarsPerPoint"/> drives the conversion: no base
     ///      rule, or its <c>DollarsPerPoint</c> unset/zero → <c>TotalPoints = 0,
     ///      ExpiresAt = null</c>.
@@ -41,7 +41,7 @@ public static class PointsEarningCalculator
     {
         // Only the first qualifying base rule counts; any later base rules are ignored, so list
         // order matters.
-        var baseRule = activeRules.FirstOrDefault(r => r.RuleType == EarnRuleType.Base && r.IsActiveAsOf(asOf) && IsWithinTimeWindow(r, asOf));
+        var baseRule = activeRules.FirstOrDefault(r => r.RuleType == EarnRuleType.BaseRate && r.IsActiveAsOf(asOf) && IsWithinTimeWindow(r, asOf));
         // Without a positive rate there is no conversion, so zero points and no expiry are
         // returned.
         if (baseRule is null || baseRule.DollarsPerPoint is not > 0m)

@@ -95,4 +95,38 @@ namespace Dormetor.Domain
             return ValidationResult.Success();
         }
     }
+
+    public sealed class TypeSpecificValidator : IRedemptionValidator
+    {
+        private readonly RedemptionStrategyRegistry _registry;
+
+        public TypeSpecificValidator(RedemptionStrategyRegistry registry)
+        {
+            _registry = registry;
+        }
+
+        public ValidationResult Validate(RedemptionValidationContext context)
+        {
+            // An unknown reward type throws from Resolve rather than passing.
+            return _registry.Resolve(context.Reward.RewardType).Validate(context.RedemptionContext);
+        }
+    }
+
+    public sealed class UsageLimitValidator : IRedemptionValidator
+    {
+        public ValidationResult Validate(RedemptionValidationContext context)
+        {
+            // The counts are prior uses, so a count that has reached the limit blocks one more.
+            if (context.Reward.UsageLimitPerMember is { } perMember && context.UsageCountPerMember >= perMember)
+                return ValidationResult.Failure($"Member has already used this reward {context.UsageCountPerMember} time(s); the limit is {perMember}.");
+
+            if (context.Reward.UsageLimitGlobal is { } global && context.UsageCountGlobal >= global)
+                return ValidationResult.Failure($"This reward has reached its overall limit of {global} use(s).");
+
+            if (context.Reward.UsageLimitPerDay is { } perDay && context.UsageCountPerDay >= perDay)
+                return ValidationResult.Failure($"This reward has reached its daily limit of {perDay} use(s).");
+
+            return ValidationResult.Success();
+        }
+    }
 }

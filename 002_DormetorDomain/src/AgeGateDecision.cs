@@ -1,0 +1,8 @@
+namespace Dormetor.Domain;
+
+public enum AgeGateDecision
+{
+    Covered,
+    NeedsPrompt,
+    SavedDobTooYoung,
+}

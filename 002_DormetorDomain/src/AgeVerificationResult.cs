@@ -1,0 +1,9 @@
+namespace Dormetor.Domain;
+
+public enum AgeVerificationResult
+{
+    Pass,
+    Fail,
+    CancelledLine,
+    ManualConfirmation,
+}

@@ -1,0 +1,8 @@
+namespace Dormetor.Domain;
+
+public enum CustomRedemptionScope
+{
+    Item,
+    EntireQuantity,
+    Transaction,
+}

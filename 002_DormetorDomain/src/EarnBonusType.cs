@@ -1,0 +1,7 @@
+namespace Dormetor.Domain;
+
+public enum EarnBonusType
+{
+    Multiplier,
+    FlatPointsPerUnit,
+}

@@ -1,0 +1,9 @@
+namespace Dormetor.Domain;
+
+public enum EarnScopeType
+{
+    Global,
+    Item,
+    Department,
+    Category,
+}

@@ -1,0 +1,8 @@
+namespace Dormetor.Domain;
+
+public enum EarnTimeWindowType
+{
+    Always,
+    RecurringWeekly,
+    DateRange,
+}

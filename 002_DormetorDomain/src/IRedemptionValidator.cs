@@ -1,0 +1,6 @@
+namespace Dormetor.Domain;
+
+public interface IRedemptionValidator
+{
+    ValidationResult Validate(RedemptionValidationContext context);
+}

@@ -1,0 +1,9 @@
+namespace Dormetor.Domain;
+
+public enum LedgerEntryType
+{
+    Accrual,
+    Redemption,
+    Clawback,
+    ManualAdjustment,
+}

@@ -1,0 +1,6 @@
+namespace Dormetor.Domain.Ports;
+
+public interface ICustomRedemptionRepository
+{
+    void Append(CustomRedemptionRecord record);
+}

@@ -1,0 +1,7 @@
+namespace Dormetor.Domain.Ports;
+
+public interface ICustomRedemptionSettingsRepository
+{
+    CustomRedemptionSettings Get();
+    void Save(CustomRedemptionSettings settings);
+}

@@ -1,0 +1,9 @@
+namespace Dormetor.Domain.Ports;
+
+public interface IRewardRepository
+{
+    void Save(Reward reward);
+    Reward? FindById(Guid id);
+    IReadOnlyList<Reward> GetAllEnabled(DateTimeOffset asOf);
+    IReadOnlyList<Reward> GetAll();
+}

@@ -1,0 +1,7 @@
+namespace Dormetor.Domain.Ports;
+
+public interface IUnderCostAuditLogRepository
+{
+    void Append(UnderCostAuditEntry entry);
+    IReadOnlyList<UnderCostAuditEntry> GetByDateRange(DateTimeOffset from, DateTimeOffset to);
+}
