@@ -1,4 +1,3 @@
-using Dormetor.Domain.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -102,32 +101,32 @@ namespace Dormetor.Data.Talrizo
                         // Review, manual price and posting fields start empty; the repository
                         // never overwrites ManualPrice or PostedToItemAt on an existing UPC.
                         rows.Add(new TalrizoPricingCacheRow(
-                            Id: Guid.NewGuid(),
-                            Rcn: rcn,
-                            SkuGuid: product.SKUGUID,
-                            SkuName: product.SKUName,
-                            Brand: product.Brand,
-                            Upc: packing.UPC,
-                            Uom: packing.UOM,
-                            CycleCode: effectiveCycleCode,
-                            Msrp: msrpForPacking,
-                            ManualPrice: null,
-                            MultipackAmount: otherForPacking?.ManufacturerFundedAmount,
-                            MultipackMinQty: otherForPacking?.MinimumQuantity,
-                            MultipackQuantityIncrement: otherForPacking?.QuantityIncrements,
-                            MultipackMaxQty: otherForPacking?.MaximumQuantity,
-                            MultipackMaxAmount: otherForPacking?.MaximumAllowancePerTransaction,
-                            LoyaltyAmount: loyaltyForPacking?.ManufacturerFundedAmount,
-                            LoyaltyMinQty: loyaltyForPacking?.MinimumQuantity,
-                            PulledAt: pulledAt,
-                            PostedToItemAt: null,
-                            HasUnreviewedChange: false,
-                            ChangeSummary: null,
-                            ConversionFactor: packing.ConversionFactor,
-                            OperatingCompany: operatingCompany,
-                            LoyaltyPromotionCode: loyaltyForPacking?.LoyaltyFundPromotionCode,
-                            ParentUpc: hasParent ? parentInfo!.ParentUpc : null,
-                            ChildQuantity: hasParent ? parentInfo!.ChildQuantity : null));
+                            id: Guid.NewGuid(),
+                            rcn: rcn,
+                            skuGuid: product.SKUGUID,
+                            skuName: product.SKUName,
+                            brand: product.Brand,
+                            upc: packing.UPC,
+                            uom: packing.UOM,
+                            cycleCode: effectiveCycleCode,
+                            msrp: msrpForPacking,
+                            manualPrice: null,
+                            multipackAmount: otherForPacking?.ManufacturerFundedAmount,
+                            multipackMinQty: otherForPacking?.MinimumQuantity,
+                            multipackQuantityIncrement: otherForPacking?.QuantityIncrements,
+                            multipackMaxQty: otherForPacking?.MaximumQuantity,
+                            multipackMaxAmount: otherForPacking?.MaximumAllowancePerTransaction,
+                            loyaltyAmount: loyaltyForPacking?.ManufacturerFundedAmount,
+                            loyaltyMinQty: loyaltyForPacking?.MinimumQuantity,
+                            pulledAt: pulledAt,
+                            postedToItemAt: null,
+                            hasUnreviewedChange: false,
+                            changeSummary: null,
+                            conversionFactor: packing.ConversionFactor,
+                            operatingCompany: operatingCompany,
+                            loyaltyPromotionCode: loyaltyForPacking?.LoyaltyFundPromotionCode,
+                            parentUpc: hasParent ? parentInfo!.ParentUpc : null,
+                            childQuantity: hasParent ? parentInfo!.ChildQuantity : null));
                     }
                 }
             }
