@@ -72,13 +72,14 @@ namespace Dormetor.Pos
                 // The cast throws InvalidCastException for any line object that is not an
                 // ITransactionItem.
                 var txItem = (ITransactionItem)line;
-                // For manual lines the loyalty amount comes off the current effective price, e.g.
-                // 12.50 effective minus 2.00 gives a manual price of 10.50. Nothing stops the
-                // result going below zero when the amount exceeds the price.
+                // For manual lines the loyalty amount (a line amount) comes off the current
+                // effective unit price per unit, e.g. 12.50 effective minus 2.00 on one unit gives a
+                // manual price of 10.50. Nothing stops the result going below zero when the amount
+                // exceeds the price.
                 if (txItem.IsManuallyDiscount || txItem.IsPriceManuallySet)
                 {
                     // Override the line price down by the loyalty amount.
-                    var newPrice = txItem.EffectivePrice - amount;
+                    var newPrice = txItem.EffectivePrice - amount / (decimal)txItem.Quantity;
                     // The reason code is passed only when one was given, so the overload without
                     // it is used otherwise.
                     if (reasonCode != null)

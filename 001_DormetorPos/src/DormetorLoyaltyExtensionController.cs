@@ -347,18 +347,21 @@ INSERT INTO [CustomButtons]
         {
             try
             {
-                // Every custom button re-checks the license live, so the cached status never
-                // decides this on its own.
-                var liveStatus = GetLiveLicenseStatus();
-                if (liveStatus != LicenseStatus.OK)
+                // Other extensions' buttons raise the same event; they are left alone here.
+                if (!(parameter is string command) ||
+                    (command != PurchaseHistoryCommand && command != RedeemCommand &&
+                     command != CustomRedemptionCommand && command != IdentifyCustomerCommand))
                 {
-                    RHMessageBox.Show(GetLicenseBlockedMessage(liveStatus));
-                    Log($"Transaction_CustomActionEvent blocked - license status is {liveStatus}");
                     return;
                 }
 
-                if (!(parameter is string command))
+                // Every custom button re-checks the license live, so the cached status never
+                // decides this on its own.
+                var liveStatus = GetLiveLicenseStatus();
+                if (liveStatus != LicenseStatus.Active)
                 {
+                    RHMessageBox.Show(GetLicenseBlockedMessage(liveStatus));
+                    Log($"Transaction_CustomActionEvent blocked - license status is {liveStatus}");
                     return;
                 }
 
@@ -546,7 +549,7 @@ INSERT INTO [CustomButtons]
                 // register it is not processed as item input.
                 e.Cancel = true;
                 var liveStatus = GetLiveLicenseStatus();
-                if (liveStatus != LicenseStatus.OK)
+                if (liveStatus != LicenseStatus.Active)
                 {
                     RHMessageBox.Show(GetLicenseBlockedMessage(liveStatus));
                     return;
@@ -611,10 +614,10 @@ INSERT INTO [CustomButtons]
 
             switch (action)
             {
-                case ScannedIdAction.AttachExistingHolder:
+                case ScannedIdAction.AttachHolder:
                     AttachHolder(holder!);
                     break;
-                case ScannedIdAction.ExpressSignUp:
+                case ScannedIdAction.SignUp:
                     // Express sign-up needs both names from the scan. Without them, the cashier is
                     // sent to the manual path.
                     if (string.IsNullOrWhiteSpace(scanned.FirstName) || string.IsNullOrWhiteSpace(scanned.LastName))
@@ -624,10 +627,10 @@ INSERT INTO [CustomButtons]
                     }
                     TryExpressSignUp(scanned);
                     break;
-                case ScannedIdAction.AlreadyAttached:
+                case ScannedIdAction.AlreadyLinked:
                     RHMessageBox.Show($"ID confirmed: {current!.FirstName} {current.LastName}.");
                     break;
-                case ScannedIdAction.SwitchCustomer:
+                case ScannedIdAction.BelongsToOther:
                     if (RHMessageBox.Show(
                         $"This ID belongs to {holder!.FirstName} {holder.LastName}, not {current!.FirstName} {current.LastName}.\n\nSwitch the sale to {holder.FirstName} {holder.LastName}?",
                         "Scanned ID",
@@ -636,10 +639,10 @@ INSERT INTO [CustomButtons]
                         AttachHolder(holder);
                     }
                     break;
-                case ScannedIdAction.ConflictBlocked:
+                case ScannedIdAction.CurrentHasDifferentId:
                     RHMessageBox.Show($"{current!.FirstName} {current.LastName} already has a different ID saved. Their profile was not changed.");
                     break;
-                case ScannedIdAction.ConfirmNameMismatch:
+                case ScannedIdAction.ConfirmLinkToCurrent:
                     if (RHMessageBox.Show(
                         $"The name on this ID ({scanned.FirstName} {scanned.LastName}) does not match {current!.FirstName} {current.LastName}.\n\nSave this ID to {current.FirstName} {current.LastName}'s profile anyway?",
                         "Scanned ID",
@@ -686,8 +689,8 @@ INSERT INTO [CustomButtons]
 
                 // Net points per sale reference, clawback entries excluded.
                 var pointsBySale = ledger?.Entries
-                    .Where(entry => entry.Type != LedgerEntryType.AccrualClawback)
-                    .GroupBy(entry => entry.Reference)
+                    .Where(entry => entry.Type != LedgerEntryType.Clawback)
+                    .GroupBy(entry => entry.Reference ?? string.Empty)
                     .ToDictionary(
                         group => group.Key,
                         group => group.Sum(entry => entry.Type == LedgerEntryType.Accrual
@@ -1294,8 +1297,8 @@ INSERT INTO [CustomButtons]
                     var validationContext = new RedemptionValidationContext(
                         redemptionContext,
                         DateTimeOffset.Now,
-                        memberBalance: balance,
-                        transactionId: _transaction?.Transaction_Number.ToString() ?? string.Empty);
+                        availablePoints: balance,
+                        transactionNumber: _transaction?.Transaction_Number.ToString() ?? string.Empty);
                     var result = _validationPipeline.Validate(validationContext);
                     if (result.IsValid)
                     {
@@ -1428,16 +1431,14 @@ INSERT INTO [CustomButtons]
                 // dialog is never shown.
                 foreach (var reward in _rewardRepository.GetAllEnabled(DateTimeOffset.Now))
                 {
-                    var context = new RedemptionContext(snapshot, reward, couponCode: null);
+                    var context = new RedemptionContext(snapshot, reward, selectedProductId: null);
                     var validationContext = new RedemptionValidationContext(
                         context,
                         DateTimeOffset.Now,
-                        memberBalance: balance,
-                        transactionId: _transaction.Transaction_Number.ToString(),
-                        couponsRedeemedThisVisit: 0,
-                        customerId: 0,
-                        maxQualifyingProductsOverride: 0,
-                        priorRewardsApplied: _pendingRedemptions.Select(p => p.Reward).ToList());
+                        availablePoints: balance,
+                        transactionNumber: _transaction.Transaction_Number.ToString(),
+                        usageCountPerMember: 0,
+                        alreadyAppliedRewards: _pendingRedemptions.Select(p => p.Reward).ToList());
                     var result = _validationPipeline.Validate(validationContext);
                     if (result.IsValid)
                     {
@@ -1506,17 +1507,15 @@ INSERT INTO [CustomButtons]
 
             // Re-map AFTER we may have added the free item line.
             var freshSnapshot = TransactionSnapshotMapper.Map(BuildCurrentTransactionLines());
-            // The pending rewards go in as priorRewardsApplied, so a reward cannot stack on a
+            // The pending rewards go in as alreadyAppliedRewards, so a reward cannot stack on a
             // product that an earlier pending reward already used.
             var finalContext = new RedemptionValidationContext(
                 new RedemptionContext(freshSnapshot, reward, null),
                 DateTimeOffset.Now,
-                memberBalance: balance,
-                transactionId: _transaction!.Transaction_Number.ToString(),
-                couponsRedeemedThisVisit: 0,
-                customerId: 0,
-                maxQualifyingProductsOverride: 0,
-                priorRewardsApplied: _pendingRedemptions.Select(p => p.Reward).ToList());
+                availablePoints: balance,
+                transactionNumber: _transaction!.Transaction_Number.ToString(),
+                usageCountPerMember: 0,
+                alreadyAppliedRewards: _pendingRedemptions.Select(p => p.Reward).ToList());
 
             var validation = _validationPipeline.Validate(finalContext);
             if (!validation.IsValid)
@@ -1614,7 +1613,7 @@ INSERT INTO [CustomButtons]
 
                 var snapshot = TransactionSnapshotMapper.Map(BuildCurrentTransactionLines());
 
-                CustomRedemptionResult result;
+                RedemptionResult result;
                 try
                 {
                     // The calculator signals a request it cannot apply with
@@ -1632,12 +1631,12 @@ INSERT INTO [CustomButtons]
                 // line.
                 var scopeLabel = request.Scope switch
                 {
-                    CustomRedemptionScope.SelectedLineQuantity => $"{request.ItemDescription} (entire quantity)",
-                    CustomRedemptionScope.EntireTransaction => "Entire Transaction",
+                    CustomRedemptionScope.EntireQuantity => $"{request.ItemDescription} (entire quantity)",
+                    CustomRedemptionScope.Transaction => "Entire Transaction",
                     _ => $"{request.ItemDescription} only",
                 };
                 // Line scope shows the item description; Entire Transaction shows "(all items)".
-                var descriptionLabel = request.Scope == CustomRedemptionScope.EntireTransaction
+                var descriptionLabel = request.Scope == CustomRedemptionScope.Transaction
                     ? "(all items)"
                     : (request.ItemDescription ?? string.Empty);
 
@@ -1822,11 +1821,11 @@ INSERT INTO [CustomButtons]
                         // adjustment is skipped.
                         if (!lineLookup.TryGetValue(adjustment.ProductId, out var itemObj)) continue;
                         var line = (ITransactionItem)itemObj;
-                        // The price is restored by adding the stored discount back onto the
-                        // current effective price. Example: a line at 5.00 discounted by 2.00 now
+                        // The price is restored by adding the stored discount, per unit, back onto
+                        // the current effective price. Example: a line at 5.00 discounted by 2.00 now
                         // shows 3.00 and is set back to 5.00. This only holds if the line's price
                         // has not been changed again since the discount.
-                        var restored = line.EffectivePrice + adjustment.Amount;
+                        var restored = line.EffectivePrice + adjustment.Amount / (decimal)line.Quantity;
                         if (postedReasonCode != null)
                         {
                             _transaction.TransactionItem_SetPriceManual(line, restored, postedReasonCode);
@@ -1873,7 +1872,7 @@ INSERT INTO [CustomButtons]
                         if (adjustment.Amount <= 0m) continue;
                         if (!lineLookup.TryGetValue(adjustment.ProductId, out var itemObj)) continue;
                         var line = (ITransactionItem)itemObj;
-                        var restored = line.EffectivePrice + adjustment.Amount;
+                        var restored = line.EffectivePrice + adjustment.Amount / (decimal)line.Quantity;
                         if (postedReasonCode != null)
                         {
                             _transaction.TransactionItem_SetPriceManual(line, restored, postedReasonCode);
@@ -1952,14 +1951,14 @@ INSERT INTO [CustomButtons]
                     var ledger = _pointsLedgerRepository.GetByMemberAccountNumber(CurrentLookupResult.Member.AccountNumber);
                     var balance = ledger.GetBalance(DateTimeOffset.Now);
                     // At tender, each pending reward is validated again against the current basket
-                    // and balance. Unlike the picker, it does not pass priorRewardsApplied here.
+                    // and balance. Unlike the picker, it does not pass alreadyAppliedRewards here.
                     foreach (var pending in _pendingRedemptions)
                     {
                         var context = new RedemptionValidationContext(
                             new RedemptionContext(snapshot, pending.Reward, null),
                             DateTimeOffset.Now,
-                            memberBalance: balance,
-                            transactionId: _transaction.Transaction_Number.ToString());
+                            availablePoints: balance,
+                            transactionNumber: _transaction.Transaction_Number.ToString());
                         var result = _validationPipeline.Validate(context);
                         if (!result.IsValid)
                         {
@@ -2253,7 +2252,7 @@ INSERT INTO [CustomButtons]
             {
                 LicenseStatus.Expired => "This store's license has expired. Contact your administrator.",
                 LicenseStatus.Suspended => "This store's license has been suspended. Contact your administrator.",
-                LicenseStatus.HardwareMismatch => "License is bound to different hardware. Contact your administrator.",
+                LicenseStatus.DeviceMismatch => "License is bound to different hardware. Contact your administrator.",
                 LicenseStatus.OfflineFailOpen =>
                     "Dormetor couldn't reach its license server for too long, so this feature is paused until it reconnects. Sales are not affected.",
                 _ => "This register is not licensed. Contact your administrator.",

@@ -215,22 +215,22 @@ namespace Dormetor.Pos.Dialogs
         /// greater than zero).</summary>
         public CustomRedemptionRequest BuildRequest()
         {
-            // With no scope set this would fall through to SetRateItem. The OK validation keeps
+            // With no scope set this would fall through to Item. The OK validation keeps
             // that path unreachable.
-            CustomRedemptionScope scope = IsEntireQuantityScope ? CustomRedemptionScope.WholeQuantity
-                : IsTransactionScope ? CustomRedemptionScope.WholeTransaction
-                : CustomRedemptionScope.SetRateItem;
+            CustomRedemptionScope scope = IsEntireQuantityScope ? CustomRedemptionScope.EntireQuantity
+                : IsTransactionScope ? CustomRedemptionScope.Transaction
+                : CustomRedemptionScope.Item;
             // Parse throws on any text that OK's TryParse would reject, hence the rule to call
             // this only after OK.
             decimal value = decimal.Parse(ValueToCoverText);
             int pointsToUse = int.Parse(PointsToUseText);
             // Transaction scope has no true item, so its item identity fields stay blank
             // rather than reusing whatever SelectedItem happens to be.
-            if (scope == CustomRedemptionScope.WholeTransaction)
+            if (scope == CustomRedemptionScope.Transaction)
             {
                 return new CustomRedemptionRequest(scope, value, pointsToUse, null, null, 0);
             }
-            decimal extendedPrice = scope == CustomRedemptionScope.WholeQuantity
+            decimal extendedPrice = scope == CustomRedemptionScope.EntireQuantity
                 ? SelectedItem.Quantity
                 : 1m;
             return new CustomRedemptionRequest(

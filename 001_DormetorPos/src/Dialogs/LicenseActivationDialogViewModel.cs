@@ -100,9 +100,9 @@ namespace Dormetor.Pos.Dialogs
             try
             {
                 LicenseStatus status = await ActivateAsync(LicenseKey);
-                // Only Valid closes the dialog. Any other status keeps it open and shows the
+                // Only Active closes the dialog. Any other status keeps it open and shows the
                 // status name.
-                if (status == LicenseStatus.Valid)
+                if (status == LicenseStatus.Active)
                 {
                     Close(true);
                 }
@@ -117,7 +117,7 @@ namespace Dormetor.Pos.Dialogs
             }
             finally
             {
-                // Clears the busy flag on every path, including after a Valid close.
+                // Clears the busy flag on every path, including after an Active close.
                 IsBusy = false;
             }
         }

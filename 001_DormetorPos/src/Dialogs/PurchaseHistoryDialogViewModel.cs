@@ -1,9 +1,60 @@
 using System;
+using System.Collections.Generic;
 using RetailHero.POS.Core.Shared.BaseClasses;
 using Dormetor.Domain;
 
 namespace Dormetor.Pos.Dialogs
 {
+    /// <summary>
+    /// The customer's recent sales and points history. A sale's lines are loaded through the
+    /// given loader only when that sale is selected.
+    /// </summary>
+    public sealed class PurchaseHistoryDialogViewModel : RHDialogViewModelBase
+    {
+        private readonly Func<int, IReadOnlyList<PurchaseHistoryLineRow>> _loadLines;
+        private PurchaseHistorySaleRow? _selectedSale;
+        private IReadOnlyList<PurchaseHistoryLineRow> _lines = Array.Empty<PurchaseHistoryLineRow>();
+
+        public PurchaseHistoryDialogViewModel(string customerName, IReadOnlyList<PurchaseHistorySaleRow> sales,
+            Func<int, IReadOnlyList<PurchaseHistoryLineRow>> loadLines, int? balance, IReadOnlyList<PointsHistoryRow> points)
+        {
+            CustomerName = customerName;
+            Sales = sales;
+            _loadLines = loadLines;
+            // No balance means the customer is not a loyalty member.
+            BalanceText = balance.HasValue ? $"{balance.Value} points" : "Not a loyalty member";
+            Points = points;
+        }
+
+        public string CustomerName { get; }
+        public IReadOnlyList<PurchaseHistorySaleRow> Sales { get; }
+        public string BalanceText { get; }
+        public IReadOnlyList<PointsHistoryRow> Points { get; }
+
+        public PurchaseHistorySaleRow? SelectedSale
+        {
+            get { return _selectedSale; }
+            set
+            {
+                if (ReferenceEquals(_selectedSale, value)) { return; }
+                _selectedSale = value;
+                NotifyPropertyChanged(nameof(SelectedSale));
+                Lines = value == null
+                    ? Array.Empty<PurchaseHistoryLineRow>()
+                    : _loadLines(value.TransactionNumber);
+            }
+        }
+
+        /// <summary>The selected sale's lines; empty while no sale is selected.</summary>
+        public IReadOnlyList<PurchaseHistoryLineRow> Lines
+        {
+            get { return _lines; }
+            private set { _lines = value; NotifyPropertyChanged(nameof(Lines)); }
+        }
+
+        protected override void OnExecuteCancelCommand(object parameter) => Close(false);
+    }
+
     /// <summary>Per-sale summary row for the Purchase History dialog's list.</summary>
     public sealed class PurchaseHistorySaleRow
     {
@@ -54,23 +105,23 @@ namespace Dormetor.Pos.Dialogs
         {
             // Redeemed and Clawback counts are negated for display, so Redeemed 50 shows "-50".
             // Every other type keeps the stored sign.
-            int signed = entry.Type == LedgerEntryType.Redeemed || entry.Type == LedgerEntryType.Clawback
+            int signed = entry.Type == LedgerEntryType.Redemption || entry.Type == LedgerEntryType.Clawback
                 ? -entry.Points
                 : entry.Points;
             Date = entry.OccurredAt.LocalDateTime.ToString("MM/dd/yyyy h:mm tt");
             Type = entry.Type switch
             {
-                LedgerEntryType.Earned => "Earned",
-                LedgerEntryType.Redeemed => "Redeemed",
+                LedgerEntryType.Accrual => "Earned",
+                LedgerEntryType.Redemption => "Redeemed",
                 LedgerEntryType.Clawback => "Refund clawback",
                 _ => "Adjustment"
             };
             // Zero shows as "0" with no sign.
             Points = (signed > 0 ? "+" : string.Empty) + signed;
             // Adjustments never show as a sale number, even when their reference is numeric.
-            Reference = entry.Type != LedgerEntryType.Adjusted && int.TryParse(entry.Reference, out _)
+            Reference = entry.Type != LedgerEntryType.ManualAdjustment && int.TryParse(entry.Reference, out _)
                 ? "Sale #" + entry.Reference
-                : entry.Reference.StartsWith("CUSTOM:", StringComparison.Ordinal) ? "Custom redemption" : entry.Reference;
+                : entry.Reference?.StartsWith("CUSTOM:", StringComparison.Ordinal) == true ? "Custom redemption" : entry.Reference ?? string.Empty;
         }
     }
 }
