@@ -1748,9 +1748,9 @@ INSERT INTO [CustomButtons]
                     return false;
                 }
 
-                // The stored id is the cashier object's ToString text, and that same text ends up
-                // on the custom redemption record.
-                authorizingCashierId = loggedInCashier.ToString();
+                // The stored id is the authorizing cashier's ID, and it ends up on the custom
+                // redemption record.
+                authorizingCashierId = loggedInCashier.ID.ToString();
                 return true;
             }
             catch (Exception ex)

@@ -24,7 +24,7 @@ namespace Dormetor.Admin
             _existing = existing;
             Footer.ErrorMessage = "";
             // Without full Security access the form still opens, but Save is disabled.
-            Footer.SaveEnabled = AdminSession.HasFull(FeatureKey.Security);
+            Footer.SaveEnabled = AdminSession.HasFull(FeatureKey.AgeRestrictionRules);
 
             if (existing is null)
             {
@@ -71,7 +71,7 @@ namespace Dormetor.Admin
         {
             // Access is checked again on save, since the button state set in BeginEdit may be out
             // of date.
-            if (!AdminSession.RequireFull(FeatureKey.Security))
+            if (!AdminSession.RequireFull(FeatureKey.AgeRestrictionRules))
                 return;
 
             try

@@ -10,6 +10,16 @@ namespace Dormetor.Admin
         private readonly AgeRestrictionRuleRepository _repository = new(AppConnection.ConnectionString);
         private readonly RulesListHelper<AgeRestrictionRule> _list;
 
+        public AgeRestrictionRulesView()
+        {
+            InitializeComponent();
+            _list = new RulesListHelper<AgeRestrictionRule>(
+                RulesGrid, NewButton, ToggleEnabledButton, FeatureKey.AgeRestrictionRules, "rule",
+                () => _repository.GetAll(), _repository.Save,
+                r => r.IsEnabled ? r.Disable() : r.Enable(),
+                r => EditRequested?.Invoke(this, r!));
+        }
+
         public event EventHandler<AgeRestrictionRule>? EditRequested;
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Windows;
 
+using Dormetor.Data;
 using Dormetor.Licensing.Client;
 using Dormetor.Licensing.Client.Update;
 
@@ -198,7 +199,7 @@ public partial class App : Application
         if (!fromInstaller)
         {
             // The update check is not awaited, so the main window is usable while it runs.
-            _ = AdminUpdates.CheckAndPromptAsync(silent: false);
+            _ = AdminUpdates.CheckAndPromptAsync(interactive: true);
         }
     }
 

@@ -19,7 +19,7 @@ public partial class CustomRedemptionView : UserControl
     {
         InitializeComponent();
         // Save is disabled for users without full access; SaveButton_Click still checks again.
-        SaveButton.IsEnabled = AdminSession.HasFull(FeatureKey.PosRedemptions);
+        SaveButton.IsEnabled = AdminSession.HasFull(FeatureKey.CustomRedemption);
         Load();
     }
 
@@ -47,7 +47,7 @@ public partial class CustomRedemptionView : UserControl
 
     private void SaveButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!AdminSession.RequireFull(FeatureKey.PosRedemptions)) return;
+        if (!AdminSession.RequireFull(FeatureKey.CustomRedemption)) return;
 
         try
         {

@@ -25,7 +25,7 @@ public partial class CustomerEditView : UserControl
         // Clear any error left from a previous account, since the footer is reused across edits
         // and ErrorMessage has no getter to check.
         Footer.ErrorMessage = "";
-        Footer.SaveEnabled = AdminSession.HasFull(FeatureKey.PosCustomers);
+        Footer.SaveEnabled = AdminSession.HasFull(FeatureKey.Members);
 
         string? loadError = null;
         try
@@ -70,7 +70,7 @@ public partial class CustomerEditView : UserControl
         if (_existing is null) return;
         // Permission is checked again at save time, not only when the button was enabled in
         // BeginEdit.
-        if (!AdminSession.RequireFull(FeatureKey.PosCustomers)) return;
+        if (!AdminSession.RequireFull(FeatureKey.Members)) return;
 
         try
         {
@@ -110,9 +110,9 @@ public partial class CustomerEditView : UserControl
                 State: StateBox.Text.Trim(),
                 Zip: ZipBox.Text.Trim(),
                 DateOfBirth: dob,
-                DriversLicenseNumber: null);
+                DocumentNumber: null);
 
-            _adapter.UpdateCustomer(record, isAccountExists: true);
+            _adapter.UpdateCustomer(record, updateDateOfBirth: true);
             // Saved is raised only after UpdateCustomer returns without throwing.
             Saved?.Invoke(this, System.EventArgs.Empty);
         }

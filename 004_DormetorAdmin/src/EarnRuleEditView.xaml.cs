@@ -38,15 +38,15 @@ namespace Dormetor.Admin
             // The view is reused across edits, so any error from an earlier attempt is cleared
             // first.
             Footer.ErrorMessage = "";
-            Footer.SaveEnabled = AdminSession.HasFull(FeatureKey.Earning);
+            Footer.SaveEnabled = AdminSession.HasFull(FeatureKey.EarnRules);
             if (existing is null)
             {
                 HeaderText.Text = "New earn rule";
                 NameBox.Text = "";
-                RuleTypeBox.SelectedItem = EarnRuleType.Base;
+                RuleTypeBox.SelectedItem = EarnRuleType.BaseRate;
                 BonusTypeBox.SelectedItem = EarnBonusType.Multiplier;
                 ScopeTypeBox.SelectedItem = EarnScopeType.Global;
-                TimeWindowTypeBox.SelectedItem = EarnTimeWindowType.AlwaysActive;
+                TimeWindowTypeBox.SelectedItem = EarnTimeWindowType.Always;
                 IsEnabledBox.IsChecked = true;
                 DollarsPerPointBox.Text = "";
                 ExpirationMonthsBox.Text = "";
@@ -104,7 +104,7 @@ namespace Dormetor.Admin
                 return;
             }
 
-            var baseRateSelected = (EarnRuleType?)RuleTypeBox.SelectedItem == EarnRuleType.Base;
+            var baseRateSelected = (EarnRuleType?)RuleTypeBox.SelectedItem == EarnRuleType.BaseRate;
             BaseRatePanel.Visibility = baseRateSelected ? Visibility.Visible : Visibility.Collapsed;
             BonusPanel.Visibility = baseRateSelected ? Visibility.Collapsed : Visibility.Visible;
 
@@ -134,7 +134,7 @@ namespace Dormetor.Admin
         {
             // Save is disabled in BeginEdit for users without full Earning access, but the check
             // is repeated here at the moment of saving.
-            if (!AdminSession.RequireFull(FeatureKey.Earning))
+            if (!AdminSession.RequireFull(FeatureKey.EarnRules))
             {
                 return;
             }
@@ -180,7 +180,7 @@ namespace Dormetor.Admin
             }
             // The current box text is passed in so the picker can open with the present ids. The
             // box changes only when the picker returns true.
-            var picker = new CatalogPickerWindow(kind.Value, allowCreate: false, ScopeIdBox.Text)
+            var picker = new CatalogPickerWindow(kind.Value, multiSelect: false, ScopeIdBox.Text)
             {
                 Owner = Window.GetWindow(this)
             };
@@ -192,7 +192,7 @@ namespace Dormetor.Admin
 
         private bool ConfirmBaseRateConsequences(EarnRule rule)
         {
-            if (rule.RuleType != EarnRuleType.Base)
+            if (rule.RuleType != EarnRuleType.BaseRate)
             {
                 return true;
             }
@@ -253,7 +253,7 @@ namespace Dormetor.Admin
             // A Base rule keeps only its rate and expiration, and every bonus, scope and
             // time-window field stays null. A Bonus rule keeps nothing from the base panel. Values
             // typed into hidden panels are dropped.
-            if (ruleType == EarnRuleType.Base)
+            if (ruleType == EarnRuleType.BaseRate)
             {
                 dollarsPerPoint = ParseOptionalDecimal(DollarsPerPointBox.Text, "Dollars Per Point");
                 expirationMonths = ParseOptionalInt(ExpirationMonthsBox.Text, "Expiration (months)");
@@ -313,7 +313,7 @@ namespace Dormetor.Admin
                     scopeId = null;
                 }
                 // The time window is not required. A null selection, or any kind not handled by
-                // the two branches below, is saved as AlwaysActive.
+                // the two branches below, is saved as Always.
                 timeWindowType = (EarnTimeWindowType?)TimeWindowTypeBox.SelectedItem;
                 if (timeWindowType == EarnTimeWindowType.RecurringWeekly)
                 {
@@ -352,7 +352,7 @@ namespace Dormetor.Admin
                 }
                 else
                 {
-                    timeWindowType = EarnTimeWindowType.AlwaysActive;
+                    timeWindowType = EarnTimeWindowType.Always;
                 }
             }
 

@@ -19,37 +19,16 @@ namespace Dormetor.Admin
             // depends on whether the rule is enabled now: disabling warns that all earning stops,
             // and enabling warns that the active base rate will be switched off.
             _list = new RulesListHelper<EarnRule>(
-                AdminSession.Current.Has(AdminFeatureIds.RewardsEarned),
-                () => _repository.GetAll(),
-                r => _repository.Update(
-                    r.EarnRuleId,
-                    r.RuleType,
-                    r.Name,
-                    r.AppliesToDepartmentIds,
-                    r.AppliesToCategoryIds,
-                    r.AppliesToBrands,
-                    r.AppliesToUom,
-                    r.AppliesToTaxIds,
-                    r.BasePointsPerDollar,
-                    r.BonusAmount,
-                    r.BonusPercent,
-                    r.TierMinTickets,
-                    r.TierMinVisits,
-                    r.TierMinAmount,
-                    r.IsEnabled,
-                    r.ValidFrom,
-                    r.ValidTo,
-                    r.Notes,
-                    DateTimeOffset.UtcNow),
+                RulesGrid, NewButton, ToggleEnabledButton, FeatureKey.EarnRules, "rule",
+                () => _repository.GetAll(), _repository.Save,
                 r => r.IsEnabled ? r.Disable() : r.Enable(),
+                r => EditRequested?.Invoke(this, r!),
                 r => $"{(r.IsEnabled ? "Disable" : "Enable")} \"{r.Name}\"?"
                      + (r.RuleType != EarnRuleType.BaseRate
                          ? ""
                          : r.IsEnabled
                              ? "\n\nThis is the store's base earning rate. Disabling it stops ALL points earning until another base rate is enabled."
-                             : "\n\nEnabling this base rate will automatically disable whichever base rate is currently active."),
-                NewButton, EditButton, ToggleEnabledButton, RulesGrid,
-                r => EditRequested?.Invoke(this, r));
+                             : "\n\nEnabling this base rate will automatically disable whichever base rate is currently active."));
         }
 
         /// <summary>

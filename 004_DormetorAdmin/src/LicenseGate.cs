@@ -28,7 +28,7 @@ internal static class LicenseConstants
 
     /// <summary>
     /// Only the public modulus and exponent are imported, so this key can verify signatures but not
-    /// sign. The component argument selects only the cache. ActivateAsync below passes "Admin"
+    /// sign. The component argument selects only the cache. ActivateExtensionAsync below passes "Admin"
     /// separately.
     /// </summary>
     public static LicenseGate CreateGate(string component = "Admin")
@@ -78,7 +78,8 @@ public partial class LicenseGateWindow : System.Windows.Window
 
         if (_gate.Evaluate() == LicenseStatus.Active)
         {
-            DialogResult = true;
+            // DialogResult can only be set once the window is shown as a dialog.
+            Loaded += (_, _) => DialogResult = true;
         }
     }
 
@@ -97,7 +98,7 @@ public partial class LicenseGateWindow : System.Windows.Window
         StatusText.Foreground = (System.Windows.Media.Brush)FindResource("TextPrimaryBrush");
         StatusText.Text = "Activating...";
 
-        var status = await _gate.ActivateAsync(key, "Admin", LicenseConstants.ExtensionVersion);
+        var status = await _gate.ActivateExtensionAsync(key, "Admin", LicenseConstants.ExtensionVersion);
         if (status == LicenseStatus.Active)
         {
             DialogResult = true;

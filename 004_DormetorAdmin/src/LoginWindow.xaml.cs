@@ -219,7 +219,7 @@ namespace Dormetor.Admin
 
             try
             {
-                _authRepository.RecordLoginOutcome(cashierId, AdminLockoutPolicy.RecordSuccess(), succeeded: true, nowUtc);
+                _authRepository.RecordLoginOutcome(cashierId, AdminLockoutPolicy.RecordSuccess(), success: true, nowUtc);
             }
             catch
             {

@@ -90,9 +90,9 @@ public partial class MainWindow : Window
             (NavAgeRestrictionRules, FeatureKey.AgeRestrictionRules),
             (NavTalrizoSync, FeatureKey.TalrizoSync),
             (NavTalrizoPricing, FeatureKey.TalrizoPricing),
-            (NavItgSoon, FeatureKey.ComingSoonScanData),
-            (NavRjrSoon, FeatureKey.ComingSoonScanData),
-            (NavScanData, FeatureKey.ComingSoonScanData),
+            (NavItgSoon, FeatureKey.ScanData),
+            (NavRjrSoon, FeatureKey.ScanData),
+            (NavScanData, FeatureKey.ScanData),
             (NavAuditLog, FeatureKey.AuditLog),
             (NavAccessControl, null)   // Full Admin only - no feature key, checked via IsFullAdmin below
         ];
@@ -474,7 +474,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        await AdminUpdates.CheckAndPromptAsync(showNoUpdatesMessage: true);
+        await AdminUpdates.CheckAndPromptAsync(interactive: true);
     }
 
     private async void UpdateExtensionsMenuItem_Click(object sender, RoutedEventArgs e)
@@ -496,7 +496,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        await AdminUpdates.UpdateEverythingAsync();
+        await AdminUpdates.UpdateEverythingAsync(force: false);
     }
 
     private async void ReinstallExtensionsMenuItem_Click(object sender, RoutedEventArgs e)
@@ -516,7 +516,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        await AdminUpdates.UpdateEverythingAsync(forceReinstall: true);
+        await AdminUpdates.UpdateEverythingAsync(force: true);
     }
 
     private void AddDesktopShortcutMenuItem_Click(object sender, RoutedEventArgs e)

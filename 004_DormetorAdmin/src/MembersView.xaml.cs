@@ -189,7 +189,7 @@ public partial class MembersView : UserControl
             LoadLedger(_currentAccountNumber);
 
             // The buttons are enabled only for users with full CustomerManagement rights.
-            var canWrite = AdminSession.HasFull(FeatureKey.CustomerManagement);
+            var canWrite = AdminSession.HasFull(FeatureKey.Members);
             AdjustPointsButton.IsEnabled = canWrite;
             EditCustomerButton.IsEnabled = canWrite;
         }

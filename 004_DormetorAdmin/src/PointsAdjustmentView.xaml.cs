@@ -24,7 +24,7 @@ public partial class PointsAdjustmentView : UserControl
     {
         _accountNumber = accountNumber;
         Footer.ErrorMessage = "";
-        Footer.SaveEnabled = AdminSession.HasFull(FeatureKey.CustomerManagement);
+        Footer.SaveEnabled = AdminSession.HasFull(FeatureKey.Members);
         PointsBox.Text = "";
         ReasonBox.Text = "";
         MemberSummaryText.Text = $"{memberSummary}\nCurrent balance: {currentBalance} points";
@@ -33,7 +33,7 @@ public partial class PointsAdjustmentView : UserControl
     private void Footer_Save(object sender, RoutedEventArgs e)
     {
         // Rights are checked again at save time, because they may have changed since BeginAdjust.
-        if (!AdminSession.RequireFull(FeatureKey.CustomerManagement)) return;
+        if (!AdminSession.RequireFull(FeatureKey.Members)) return;
         try
         {
             // Invariant culture with only a leading sign, so "25" and "-10" parse but "1,000" and

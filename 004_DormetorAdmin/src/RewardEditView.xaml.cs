@@ -488,7 +488,7 @@ namespace Dormetor.Admin
         {
             // The current box text is passed as the initial selection, so the picker opens with
             // the IDs already entered.
-            var dialog = new CatalogPickerWindow(kind, allowMultiple: true, initialSelection: targetBox.Text)
+            var dialog = new CatalogPickerWindow(kind, multiSelect: true, existingIdsCsv: targetBox.Text)
             {
                 Owner = Window.GetWindow(this),
             };

@@ -8,12 +8,19 @@ namespace Dormetor.Admin
 {
     public partial class RewardsView : UserControl
     {
-        /// <summary>
-        /// Both fields are readonly yet nothing here assigns them, so Refresh and the button
-        /// handlers depend on them being set before any of these run.
-        /// </summary>
         private readonly RewardRepository _repository;
         private readonly RulesListHelper<Reward> _list;
+
+        public RewardsView()
+        {
+            InitializeComponent();
+            _repository = new RewardRepository(AppConnection.ConnectionString);
+            _list = new RulesListHelper<Reward>(
+                RewardsGrid, NewButton, ToggleEnabledButton, FeatureKey.Rewards, "reward",
+                () => _repository.GetAll(), _repository.Save,
+                r => r.IsEnabled ? r.Disable() : r.Enable(),
+                RaiseEditRequested);
+        }
 
         public event EventHandler<Reward>? EditRequested;
 

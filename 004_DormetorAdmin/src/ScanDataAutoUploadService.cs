@@ -101,8 +101,8 @@ namespace Dormetor.Admin
             // still leaves a record that the file may have arrived.
             var claim = new ScanDataUploadHistoryEntry(
                 Guid.NewGuid(), weekEndingDate, fileName, lineCount,
-                Uploaded: false,
-                Message: "Upload started but not confirmed - if this stays, the file MAY have reached AGDC. Check with AGDC before resending.",
+                Success: false,
+                ErrorMessage: "Upload started but not confirmed - if this stays, the file MAY have reached AGDC. Check with AGDC before resending.",
                 TriggerType: triggerType,
                 UploadedAtUtc: DateTime.UtcNow);
 
@@ -113,7 +113,7 @@ namespace Dormetor.Admin
                 // connection failure leaves no history row; Auto claims must be unique to the
                 // week, while manual ones need not be.
                 await ScanDataSftpUploader.UploadAsync(settings.SftpHost, settings.SftpUsername, settingsRepository.GetSftpPassword(), fileName, fileContent,
-                    claimWeek: () => claimed = historyRepository.TryClaim(claim, uniqueToWeek: triggerType == "Auto"));
+                    claimWeek: () => claimed = historyRepository.TryClaim(claim, blockOnAnyAttempt: triggerType == "Auto"));
             }
             catch (Exception ex) when (claimed)
             {

@@ -65,7 +65,7 @@ public partial class ScanDataView : UserControl
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(SettingsStatusText, $"Could not load saved settings: {ex.Message}", isSuccess: false);
+            StatusMessage.Show(SettingsStatusText, $"Could not load saved settings: {ex.Message}", ok: false);
         }
 
         // DisplayDateEnd stops the picker from offering days after the most recent completed week.
@@ -98,7 +98,7 @@ public partial class ScanDataView : UserControl
 
     private void LoadUploadHistory()
     {
-        var entries = _uploadHistoryRepository.GetRecent(limit: 25);
+        var entries = _uploadHistoryRepository.GetRecent(take: 25);
         UploadHistoryGrid.ItemsSource = entries.Select(entry => new UploadHistoryRow
         {
             WeekEndingText = entry.WeekEndingDate.ToString("yyyy-MM-dd"),
@@ -150,12 +150,12 @@ public partial class ScanDataView : UserControl
             var content = ScanDataFileWriter.Build(enriched, settings, weekEndingDate);
             var fileName = BuildFileName(settings, weekEndingDate);
             await ScanDataAutoUploadService.UploadAndRecordAsync(AppConnection.ConnectionString, weekEndingDate, fileName, content, enriched.Count, "Retry");
-            StatusMessage.Show(RetryStatusText, $"Retried and uploaded {fileName}.", isSuccess: true);
+            StatusMessage.Show(RetryStatusText, $"Retried and uploaded {fileName}.", ok: true);
             LoadUploadHistory();
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(RetryStatusText, $"Retry failed: {ex.Message}", isSuccess: false);
+            StatusMessage.Show(RetryStatusText, $"Retry failed: {ex.Message}", ok: false);
             LoadUploadHistory();
         }
         finally
@@ -210,7 +210,7 @@ public partial class ScanDataView : UserControl
                         "DORMETOR Admin", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
                     // Fire-and-forget; the update restarts this app.
-                    _ = AdminUpdates.UpdateEverythingAsync(silentIfUpToDate: true, includePosExtensions: true);
+                    _ = AdminUpdates.UpdateEverythingAsync(force: true);
                 }
             }
             else
@@ -220,7 +220,7 @@ public partial class ScanDataView : UserControl
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(ExtensionToggleStatusText, $"Failed to save: {ex.Message}", isSuccess: false);
+            StatusMessage.Show(ExtensionToggleStatusText, $"Failed to save: {ex.Message}", ok: false);
         }
     }
 
@@ -365,7 +365,7 @@ public partial class ScanDataView : UserControl
         }
         if (errors.Count > 0)
         {
-            StatusMessage.Show(ManualProductStatusText, string.Join(" ", errors), isSuccess: false);
+            StatusMessage.Show(ManualProductStatusText, string.Join(" ", errors), ok: false);
             return;
         }
 
@@ -391,11 +391,11 @@ public partial class ScanDataView : UserControl
             _manualProductRepository.Upsert(product);
             LoadManualProducts();
             ClearManualProductForm();
-            StatusMessage.Show(ManualProductStatusText, $"Saved {upc}.", isSuccess: true);
+            StatusMessage.Show(ManualProductStatusText, $"Saved {upc}.", ok: true);
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(ManualProductStatusText, $"Save failed: {ex.Message}", isSuccess: false);
+            StatusMessage.Show(ManualProductStatusText, $"Save failed: {ex.Message}", ok: false);
         }
     }
 
@@ -462,11 +462,11 @@ public partial class ScanDataView : UserControl
             _manualProductRepository.Remove(row.Upc);
             LoadManualProducts();
             ClearManualProductForm();
-            StatusMessage.Show(ManualProductStatusText, $"Deleted {row.Upc}.", isSuccess: true);
+            StatusMessage.Show(ManualProductStatusText, $"Deleted {row.Upc}.", ok: true);
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(ManualProductStatusText, $"Delete failed: {ex.Message}", isSuccess: false);
+            StatusMessage.Show(ManualProductStatusText, $"Delete failed: {ex.Message}", ok: false);
         }
     }
 
@@ -498,11 +498,11 @@ public partial class ScanDataView : UserControl
                 _settingsRepository.SaveSftpPassword(SftpPasswordBox.Password);
                 SftpPasswordBox.Clear();
             }
-            StatusMessage.Show(SettingsStatusText, "Saved.", isSuccess: true);
+            StatusMessage.Show(SettingsStatusText, "Saved.", ok: true);
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(SettingsStatusText, $"Save failed: {ex.Message}", isSuccess: false);
+            StatusMessage.Show(SettingsStatusText, $"Save failed: {ex.Message}", ok: false);
         }
     }
 
@@ -513,12 +513,12 @@ public partial class ScanDataView : UserControl
         var rcn = NullIfEmpty(RetailControlNumberBox.Text) ?? talrizoSettings.Rcn;
         if (string.IsNullOrWhiteSpace(rcn))
         {
-            StatusMessage.Show(PullFromTalrizoStatusText, "No RCN set - enter one above, or set it on the Talrizo Sync tab first.", isSuccess: false);
+            StatusMessage.Show(PullFromTalrizoStatusText, "No RCN set - enter one above, or set it on the Talrizo Sync tab first.", ok: false);
             return;
         }
         if (string.IsNullOrWhiteSpace(talrizoSettings.ProxyBaseUrl))
         {
-            StatusMessage.Show(PullFromTalrizoStatusText, "No Talrizo Proxy URL configured - set it on the Talrizo Sync tab first.", isSuccess: false);
+            StatusMessage.Show(PullFromTalrizoStatusText, "No Talrizo Proxy URL configured - set it on the Talrizo Sync tab first.", ok: false);
             return;
         }
 
@@ -532,7 +532,7 @@ public partial class ScanDataView : UserControl
             var profile = response.StoreProfile?.FirstOrDefault();
             if (profile is null)
             {
-                StatusMessage.Show(PullFromTalrizoStatusText, $"Talrizo has no store profile on file for RCN {rcn}.", isSuccess: false);
+                StatusMessage.Show(PullFromTalrizoStatusText, $"Talrizo has no store profile on file for RCN {rcn}.", ok: false);
                 return;
             }
 
@@ -548,15 +548,15 @@ public partial class ScanDataView : UserControl
             if (!string.IsNullOrWhiteSpace(profile.State)) { StoreStateBox.Text = profile.State; }
             if (!string.IsNullOrWhiteSpace(profile.Zip)) { StoreZip4Box.Text = profile.Zip; }
             // Telephone isn't part of Talrizo's store profile - left for the user to enter manually.
-            StatusMessage.Show(PullFromTalrizoStatusText, "Pulled from Talrizo. Telephone isn't part of Talrizo's data - enter it manually if needed. Click Save Settings below to keep this.", isSuccess: true);
+            StatusMessage.Show(PullFromTalrizoStatusText, "Pulled from Talrizo. Telephone isn't part of Talrizo's data - enter it manually if needed. Click Save Settings below to keep this.", ok: true);
         }
         catch (TalrizoProxyException proxyEx)
         {
-            StatusMessage.Show(PullFromTalrizoStatusText, $"Pull failed ({proxyEx.StatusCode}): {proxyEx.Message}", isSuccess: false);
+            StatusMessage.Show(PullFromTalrizoStatusText, $"Pull failed ({proxyEx.StatusCode}): {proxyEx.Message}", ok: false);
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(PullFromTalrizoStatusText, $"Pull failed: {ex.Message}", isSuccess: false);
+            StatusMessage.Show(PullFromTalrizoStatusText, $"Pull failed: {ex.Message}", ok: false);
         }
         finally
         {
@@ -620,7 +620,7 @@ public partial class ScanDataView : UserControl
                 _tobaccoDepartmentRepository.Upsert(row.DepartmentId, NullIfEmpty(row.DefaultManufacturer ?? string.Empty));
             }
 
-            StatusMessage.Show(DepartmentsStatusText, "Saved.", isSuccess: true);
+            StatusMessage.Show(DepartmentsStatusText, "Saved.", ok: true);
 
             // The sweep runs only after a successful save. The button stays disabled until the
             // sweep ends, so a second click cannot start an overlapping save.
@@ -636,7 +636,7 @@ public partial class ScanDataView : UserControl
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(DepartmentsStatusText, $"Save failed: {ex.Message}", isSuccess: false);
+            StatusMessage.Show(DepartmentsStatusText, $"Save failed: {ex.Message}", ok: false);
         }
     }
 
@@ -660,11 +660,11 @@ public partial class ScanDataView : UserControl
             // Counts per tier cover only resolved items. Tiers with no hits read as 0 through
             // GetValueOrDefault.
             var byTier = result.Resolved.Values.GroupBy(p => p.Tier).ToDictionary(g => g.Key, g => g.Count());
-            var talrizo = byTier.GetValueOrDefault(TobaccoResolutionTier.Talrizo);
+            var talrizo = byTier.GetValueOrDefault(TobaccoResolutionTier.TalrizoCache);
             // Local and network vendor catalog hits are shown together as a single count.
-            var vendorCatalog = byTier.GetValueOrDefault(TobaccoResolutionTier.LocalVendorCatalog) + byTier.GetValueOrDefault(TobaccoResolutionTier.NetworkVendorCatalog);
-            var departmentDefault = byTier.GetValueOrDefault(TobaccoResolutionTier.DepartmentDefault);
-            var manual = byTier.GetValueOrDefault(TobaccoResolutionTier.ManualEntry);
+            var vendorCatalog = byTier.GetValueOrDefault(TobaccoResolutionTier.LocalCache) + byTier.GetValueOrDefault(TobaccoResolutionTier.VendorCatalog);
+            var departmentDefault = byTier.GetValueOrDefault(TobaccoResolutionTier.PosDepartmentDefault);
+            var manual = byTier.GetValueOrDefault(TobaccoResolutionTier.ManualCatalog);
             var summary = $"Checked {upcs.Count} item(s): {result.Resolved.Count} resolved automatically " +
                 $"({talrizo} Talrizo, {vendorCatalog} vendor catalog, {departmentDefault} Department default, {manual} manual entry)";
             if (result.Unresolved.Count > 0)
@@ -679,7 +679,7 @@ public partial class ScanDataView : UserControl
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(DepartmentSweepStatusText, $"Department check failed: {ex.Message}", isSuccess: false);
+            StatusMessage.Show(DepartmentSweepStatusText, $"Department check failed: {ex.Message}", ok: false);
         }
     }
 
@@ -687,7 +687,7 @@ public partial class ScanDataView : UserControl
     {
         if (WeekEndingDatePicker.SelectedDate is not { } weekEndingDate)
         {
-            StatusMessage.Show(FileStatusText, "Pick a week ending date first.", isSuccess: false);
+            StatusMessage.Show(FileStatusText, "Pick a week ending date first.", ok: false);
             return;
         }
 
@@ -698,7 +698,7 @@ public partial class ScanDataView : UserControl
             var why = weekEndingDate.DayOfWeek != DayOfWeek.Saturday
                 ? $"{weekEndingDate:ddd yyyy-MM-dd} is not a week ending date - AGDC weeks run Sunday to Saturday; pick the Saturday."
                 : $"Week ending {weekEndingDate:yyyy-MM-dd} has not completed yet - AGDC rejects future week ending dates (ID-5-2-4).";
-            StatusMessage.Show(FileStatusText, why, isSuccess: false);
+            StatusMessage.Show(FileStatusText, why, ok: false);
             // A rejected date also disables Save and Upload, so a file generated earlier cannot be
             // sent after the date has changed.
             SaveToFileButton.IsEnabled = false;
@@ -718,13 +718,13 @@ public partial class ScanDataView : UserControl
             _lastGeneratedWeekEndingDate = weekEndingDate;
             _lastGeneratedLineCount = enriched.Count;
             PreviewTextBox.Text = _lastGeneratedFileContent;
-            StatusMessage.Show(FileStatusText, $"Generated {enriched.Count} line(s) for week ending {weekEndingDate:yyyy-MM-dd} as \"{_lastGeneratedFileName}\".", isSuccess: true);
+            StatusMessage.Show(FileStatusText, $"Generated {enriched.Count} line(s) for week ending {weekEndingDate:yyyy-MM-dd} as \"{_lastGeneratedFileName}\".", ok: true);
             // Up to 10 excluded lines are listed. For example, 13 excluded lines show 10 entries
             // followed by "... and 3 more."
             UnresolvedLinesText.Text = unresolved.Count == 0
                 ? string.Empty
                 : $"{unresolved.Count} captured line(s) excluded - not enough product data to report (add these on the Manual Products tab to include them): " +
-                  string.Join("; ", unresolved.Take(10).Select(u => $"{u.Upc} ({u.Description})")) +
+                  string.Join("; ", unresolved.Take(10).Select(u => $"{u.Upc} ({u.Reason})")) +
                   (unresolved.Count > 10 ? $" ... and {unresolved.Count - 10} more." : string.Empty);
             // Upload sends whatever the user already clicked Generate for - it never regenerates
             // from a week they've since changed, so what's on screen is the single source of truth.
@@ -735,7 +735,7 @@ public partial class ScanDataView : UserControl
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(FileStatusText, $"Generate failed: {ex.Message}", isSuccess: false);
+            StatusMessage.Show(FileStatusText, $"Generate failed: {ex.Message}", ok: false);
             SaveToFileButton.IsEnabled = false;
             UploadButton.IsEnabled = false;
         }
@@ -777,7 +777,7 @@ public partial class ScanDataView : UserControl
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(DiscountReportSummaryText, $"Report failed: {ex.Message}", isSuccess: false);
+            StatusMessage.Show(DiscountReportSummaryText, $"Report failed: {ex.Message}", ok: false);
         }
     }
 
@@ -790,7 +790,7 @@ public partial class ScanDataView : UserControl
         {
             // The file is written as UTF-8 without a byte order mark.
             File.WriteAllText(dialog.FileName, _lastGeneratedFileContent, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
-            StatusMessage.Show(FileStatusText, $"Saved to {dialog.FileName}.", isSuccess: true);
+            StatusMessage.Show(FileStatusText, $"Saved to {dialog.FileName}.", ok: true);
         }
     }
 
@@ -817,12 +817,12 @@ public partial class ScanDataView : UserControl
                 _lastGeneratedFileContent,
                 _lastGeneratedLineCount,
                 "Manual");
-            StatusMessage.Show(FileStatusText, $"Uploaded {_lastGeneratedFileName} to {settings.SftpHost}.", isSuccess: true);
+            StatusMessage.Show(FileStatusText, $"Uploaded {_lastGeneratedFileName} to {settings.SftpHost}.", ok: true);
             LoadUploadHistory();
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(FileStatusText, $"Upload failed: {ex.Message}", isSuccess: false);
+            StatusMessage.Show(FileStatusText, $"Upload failed: {ex.Message}", ok: false);
         }
         finally
         {

@@ -39,21 +39,21 @@ public static class TalrizoEaivSubmissionService
                 // Build errors land in the catch too, so a malformed row is marked failed and the
                 // loop continues.
                 var dto = EaivRecordBuilder.Build(row, txId);
-                var response = await client.SubmitEaivRecordAsync(settings.ProxyBaseUrl!, settings.Rcn!, row.Api, dto);
+                var response = await client.SubmitEaivRecordAsync(settings.ProxyBaseUrl!, settings.Rcn!, row.OperatingMode, dto);
                 // The first status entry wins; without any, the consumer type is shown, or
                 // "unknown" when the response is null.
                 var externalStatus = response is { StatusData.Count: > 0 }
                     ? $"{response.StatusData[0].StatusCode} {response.StatusData[0].StatusMessage}"
                     : $"Submitted ({response?.ConsumerTypeCd ?? "unknown"})";
 
-                eaivRepo.MarkSubmitted(row.Id, externalStatus, DateTime.UtcNow);
+                eaivRepo.MarkSubmitted(row.RequestGuid, externalStatus, DateTime.UtcNow);
                 success++;
             }
             catch (Exception ex)
             {
                 // Every exception is caught here, so one bad record never stops the rest; the
                 // exception message is stored.
-                eaivRepo.MarkFailed(row.Id, ex.Message);
+                eaivRepo.MarkFailed(row.RequestGuid, ex.Message);
                 failed++;
             }
         }

@@ -72,7 +72,7 @@ public partial class TalrizoPricingView : UserControl
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(StatusText, $"Could not mark reviewed: {ex.Message}", success: false);
+            StatusMessage.Show(StatusText, $"Could not mark reviewed: {ex.Message}", ok: false);
         }
     }
 
@@ -101,11 +101,11 @@ public partial class TalrizoPricingView : UserControl
         {
             // Written with a byte-order mark so spreadsheet programs detect UTF-8.
             File.WriteAllText(dialog.FileName, BuildCsv(rows), new UTF8Encoding(true));
-            StatusMessage.Show(StatusText, $"Exported {rows.Count} row(s) to {dialog.FileName}.", success: true);
+            StatusMessage.Show(StatusText, $"Exported {rows.Count} row(s) to {dialog.FileName}.", ok: true);
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(StatusText, $"Export failed: {ex.Message}", success: false);
+            StatusMessage.Show(StatusText, $"Export failed: {ex.Message}", ok: false);
         }
     }
 
@@ -185,7 +185,7 @@ public partial class TalrizoPricingView : UserControl
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(StatusText, ex.Message, success: false);
+            StatusMessage.Show(StatusText, ex.Message, ok: false);
         }
         finally
         {
@@ -420,7 +420,7 @@ public partial class TalrizoPricingView : UserControl
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(StatusText, $"Could not load Department/Category/Tax: {ex.Message}", success: false);
+            StatusMessage.Show(StatusText, $"Could not load Department/Category/Tax: {ex.Message}", ok: false);
             return;
         }
 
@@ -472,7 +472,7 @@ public partial class TalrizoPricingView : UserControl
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(StatusText, ex.Message, success: false);
+            StatusMessage.Show(StatusText, ex.Message, ok: false);
         }
         finally
         {

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Dormetor.Data.Pos;
 using Dormetor.Data.Talrizo;
 using Dormetor.Domain;
 
@@ -20,6 +21,10 @@ public partial class TalrizoSyncView : UserControl
     public TalrizoSyncView()
     {
         InitializeComponent();
+        foreach (string column in CustomerCustomTextColumns.All)
+        {
+            DocumentIdColumnBox.Items.Add(new ComboBoxItem { Content = column });
+        }
 
         bool canEdit = AdminSession.HasFull(FeatureKey.TalrizoSync);
         SaveButton.IsEnabled = canEdit;
@@ -42,7 +47,7 @@ public partial class TalrizoSyncView : UserControl
         {
             // A load failure leaves the fields blank or partly filled and is only reported, not
             // rethrown, so the view still opens.
-            StatusMessage.Show(StatusText, "Could not load saved settings: " + ex.Message, isSuccess: false);
+            StatusMessage.Show(StatusText, "Could not load saved settings: " + ex.Message, ok: false);
         }
     }
 
@@ -59,7 +64,7 @@ public partial class TalrizoSyncView : UserControl
 
         if (string.IsNullOrWhiteSpace(rcn) || string.IsNullOrWhiteSpace(proxyUrl))
         {
-            StatusMessage.Show(StatusText, "Both RCN and Proxy URL are required.", isSuccess: false);
+            StatusMessage.Show(StatusText, "Both RCN and Proxy URL are required.", ok: false);
             return;
         }
 
@@ -70,11 +75,11 @@ public partial class TalrizoSyncView : UserControl
             _settingsRepository.SaveReasonCode(reasonCode.Length > 0 ? reasonCode : null);
             _settingsRepository.SaveEaivMode(SelectedEaivMode());
             _settingsRepository.SaveDocumentIdColumn(SelectedDocumentIdColumn());
-            StatusMessage.Show(StatusText, "Saved.", isSuccess: true);
+            StatusMessage.Show(StatusText, "Saved.", ok: true);
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(StatusText, "Save failed: " + ex.Message, isSuccess: false);
+            StatusMessage.Show(StatusText, "Save failed: " + ex.Message, ok: false);
         }
     }
 
@@ -159,7 +164,7 @@ public partial class TalrizoSyncView : UserControl
 
         await RunSyncAction(async () =>
         {
-            TalrizoEaivSubmitResult result =
+            TalrizoEaivSubmissionResult result =
                 await TalrizoEaivSubmissionService.SubmitPendingAsync(AppConnection.ConnectionString);
 
             return result.Message;
@@ -177,11 +182,11 @@ public partial class TalrizoSyncView : UserControl
             // Buttons stay enabled while this runs, so a second click starts a second concurrent
             // action.
             string message = await action();
-            StatusMessage.Show(StatusText, message, isSuccess: true);
+            StatusMessage.Show(StatusText, message, ok: true);
         }
         catch (Exception ex)
         {
-            StatusMessage.Show(StatusText, "Failed: " + ex.Message, isSuccess: false);
+            StatusMessage.Show(StatusText, "Failed: " + ex.Message, ok: false);
         }
     }
 }

@@ -184,7 +184,7 @@ internal sealed class TrayHost : IDisposable
             // next hour.
             LicenseGate gate = LicenseConstants.CreateGate("Admin");
             await gate.RefreshAsync(LicenseConstants.ExtensionVersion);
-            if (gate.Evaluate() != LicenseStatus.Licensed)
+            if (gate.Evaluate() != LicenseStatus.Active)
             {
                 Log("Skipped: this install is not licensed.");
                 return;

@@ -33,16 +33,16 @@ namespace Dormetor.Admin
             _existing = existing;
             Footer.ErrorMessage = "";
             // Without full Pricing rights the form still opens, but with Save disabled.
-            Footer.SaveEnabled = AdminSession.HasFull(FeatureKey.Pricing);
+            Footer.SaveEnabled = AdminSession.HasFull(FeatureKey.UnderCostRules);
 
             if (existing is null)
             {
                 HeaderText.Text = "New under-cost rule";
 
-                ModeBox.SelectedItem = UnderCostSaleMode.Allow;
+                ModeBox.SelectedItem = UnderCostSaleMode.ManagersOnly;
 
                 RequireOverrideReasonBox.IsChecked = false;
-                // A new rule starts enabled, in Allow mode, with override logging on and no reason
+                // A new rule starts enabled, in ManagersOnly mode, with override logging on and no reason
                 // required.
                 LogEveryOverrideBox.IsChecked = true;
                 StoreIdsBox.Text = "";
@@ -80,7 +80,7 @@ namespace Dormetor.Admin
         {
             // Saving is checked again here because the footer button only reflects the session
             // rights at the time BeginEdit ran.
-            if (!AdminSession.RequireFull(FeatureKey.Pricing))
+            if (!AdminSession.RequireFull(FeatureKey.UnderCostRules))
             {
                 return;
             }

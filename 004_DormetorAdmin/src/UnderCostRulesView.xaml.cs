@@ -15,14 +15,18 @@ namespace Dormetor.Admin
         {
             InitializeComponent();
 
-           // The helper loads rows through GetAll and keys them by Id. Edits go out through
+           // The helper loads rows through GetAll and saves toggles through Save. Edits go out through
            // EditRequested, so the host decides where to show the editor.
            _list = new RulesListHelper<UnderCostRule>(
                 RulesGrid,
+                NewButton,
+                ToggleEnabledButton,
+                FeatureKey.UnderCostRules,
+                "rule",
                 () => _repository.GetAll(),
-                r => r.Id,
-                r => EditRequested?.Invoke(this, r),
-                r => r.IsEnabled ? r.Disable() : r.Enable()
+                _repository.Save,
+                r => r.IsEnabled ? r.Disable() : r.Enable(),
+                r => EditRequested?.Invoke(this, r!)
             );
         }
 

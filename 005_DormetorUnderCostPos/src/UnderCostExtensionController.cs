@@ -283,7 +283,8 @@ namespace Dormetor.UnderCost.Pos
             {
                 // Only Sales transactions are checked. Returns, voids and other types pass
                 // untouched.
-                if (_transaction == null || _transaction.Transaction_TransactionType != TransactionType.Sales)
+                if (_transaction == null || _transaction.Transaction_TransactionType != TransactionType.Sales
+                    || GetLiveLicenseStatus() != LicenseStatus.Active)
                 {
                     return;
                 }
@@ -316,11 +317,11 @@ namespace Dormetor.UnderCost.Pos
                     var validationContext = new UnderCostOverrideContext(
                         rule: rule,
                         storeId: "1",
-                        salePrice: unitPrice,
-                        itemCost: posItem.Cost,
-                        isManager: false, // Intentionally conservative: never pre-authorize an early-warning context.
-                        isDiscountCode: false,
-                        reason: null);
+                        sellingPrice: unitPrice,
+                        cost: posItem.Cost,
+                        isManagerAuthorized: false, // Intentionally conservative: never pre-authorize an early-warning context.
+                        hasOverridePermission: false,
+                        overrideReason: null);
 
                     ValidationResult result = _underCostPipeline.Validate(validationContext);
                     // Stops after the first failing line, so a sale with several under-cost items
@@ -414,11 +415,11 @@ namespace Dormetor.UnderCost.Pos
                     var overrideContext = new UnderCostOverrideContext(
                         rule: rule,
                         storeId: "1",
-                        salePrice: unitPrice,
-                        itemCost: posItem.Cost,
-                        isManager: false, // Unknown at tender time for the selling cashier; the override request below checks the overriding cashier.
-                        isDiscountCode: false,
-                        reason: null);
+                        sellingPrice: unitPrice,
+                        cost: posItem.Cost,
+                        isManagerAuthorized: false, // Unknown at tender time for the selling cashier; the override request below checks the overriding cashier.
+                        hasOverridePermission: false,
+                        overrideReason: null);
 
                     ValidationResult immediateCheck = _underCostPipeline.Validate(overrideContext);
                     Log($"TenderGate: {itemId} pipeline validation IsValid={immediateCheck.IsValid} Reason={immediateCheck.Reason}");
@@ -443,14 +444,14 @@ namespace Dormetor.UnderCost.Pos
                     // checked. If Append throws, the generic catch below cancels the tender, and
                     // rows already written for earlier lines remain.
                     _underCostAuditLogRepository.Append(UnderCostAuditEntry.Create(
-                        localId: "unknown",
-                        occurredAtUtc: DateTime.UtcNow,
-                        transactionId: _transaction.Transaction_Number.ToString(),
-                        itemId: itemId,
-                        salePrice: unitPrice,
-                        itemCost: posItem.Cost,
+                        cashierId: "unknown",
+                        timestamp: DateTime.UtcNow,
+                        transactionNumber: _transaction.Transaction_Number.ToString(),
+                        itemLookupCode: itemId,
+                        sellingPrice: unitPrice,
+                        cost: posItem.Cost,
                         authorizingManagerId: authorizingManagerId,
-                        reason: reason));
+                        overrideReason: reason));
                 }
 
                 _gateEvaluatedThisTransaction = true;
@@ -599,8 +600,8 @@ namespace Dormetor.UnderCost.Pos
                     return false;
             }
 
-            // The audit log records the cashier object's ToString value as the authorizing ID.
-            authorizingManagerId = overridingCashier.ToString();
+            // The audit log records the overriding cashier's ID as the authorizing ID.
+            authorizingManagerId = overridingCashier.ID.ToString();
 
             if (rule.RequireOverrideReason)
             {

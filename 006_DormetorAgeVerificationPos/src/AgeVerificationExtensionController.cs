@@ -275,7 +275,7 @@ namespace Dormetor.AgeVerification.Pos
         {
             try
             {
-                if (_transaction == null || _transaction.Transaction_TransactionType != TransactionType.Normal)
+                if (_transaction == null || _transaction.Transaction_TransactionType != TransactionType.Sales)
                 {
                     return;
                 }
@@ -318,7 +318,7 @@ namespace Dormetor.AgeVerification.Pos
         /// </summary>
         private void Transaction_TenderGate(object sender, CancelEventArgs e, string stage)
         {
-            if (_transaction == null || _transaction.Transaction_TransactionType != TransactionType.Normal)
+            if (_transaction == null || _transaction.Transaction_TransactionType != TransactionType.Sales)
             {
                 return;
             }
@@ -328,8 +328,8 @@ namespace Dormetor.AgeVerification.Pos
             // query, so an unlicensed lane skips that query.
             var liveStatus = GetLiveLicenseStatus();
             // Unlicensed means fail open: tender goes ahead unchecked. Only a license that
-            // evaluates as Valid enforces the backstop.
-            if (liveStatus != LicenseStatus.Valid)
+            // evaluates as Active enforces the backstop.
+            if (liveStatus != LicenseStatus.Active)
             {
                 Log($"Transaction_TenderGate skipped (stage={stage}) - license status is {liveStatus}; sale allowed.");
                 return;
@@ -344,7 +344,7 @@ namespace Dormetor.AgeVerification.Pos
                 }
 
                 // Lines with no required age count as covered, because Evaluate on age 0 is taken
-                // as Allow. So only restricted, uncovered lines are collected here.
+                // as Covered. So only restricted, uncovered lines are collected here.
                 var unverified = _transaction.TransactionItemCollection
                     .Where(item => !IsCovered(item, rules))
                     .ToList();
@@ -455,7 +455,7 @@ namespace Dormetor.AgeVerification.Pos
                         return;
                     }
 
-                    if (_transaction?.Transaction_TransactionType != TransactionType.Normal
+                    if (_transaction?.Transaction_TransactionType != TransactionType.Sales
                         || IsCovered(item, _ageRestrictionRuleRepository.GetEnabled()))
                     {
                         return;
@@ -485,7 +485,7 @@ namespace Dormetor.AgeVerification.Pos
             {
                 // _gateDialogOpen stops re-entry: edits made while the gate dialog is modal fire
                 // Changed and would otherwise open a second popup for the same line.
-                if (_transaction?.Transaction_TransactionType != TransactionType.Normal
+                if (_transaction?.Transaction_TransactionType != TransactionType.Sales
                     || _gateDialogOpen
                     || _pendingRemoval.Contains(item)
                     || IsCovered(item, _ageRestrictionRuleRepository.GetEnabled()))
@@ -573,7 +573,7 @@ namespace Dormetor.AgeVerification.Pos
 
             try
             {
-                // A null gate counts as NotActivated, not Valid.
+                // A null gate counts as NotActivated, not Active.
                 return _licenseGate?.Evaluate() ?? LicenseStatus.NotActivated;
             }
             catch (Exception ex)
@@ -608,7 +608,7 @@ namespace Dormetor.AgeVerification.Pos
         /// </summary>
         private bool GateItem(ITransactionItem item)
         {
-            if (_transaction == null || _transaction.Transaction_TransactionType != TransactionType.Normal)
+            if (_transaction == null || _transaction.Transaction_TransactionType != TransactionType.Sales)
             {
                 return true;
             }
@@ -616,7 +616,7 @@ namespace Dormetor.AgeVerification.Pos
             // A per-line warning flag limits the log to one line per transaction. The popup is
             // still skipped for every line while unlicensed.
             var liveStatus = GetLiveLicenseStatus();
-            if (liveStatus != LicenseStatus.Valid)
+            if (liveStatus != LicenseStatus.Active)
             {
                 if (!_licenseWarningShownThisTransaction)
                 {
@@ -650,7 +650,7 @@ namespace Dormetor.AgeVerification.Pos
                 var lineCode = item.ItemLookupCode;
                 var nowOffset = DateTimeOffset.Now;
                 var decision = _ageSession.Evaluate(requiredAge, nowOffset);
-                if (decision == AgeGateDecision.Allow)
+                if (decision == AgeGateDecision.Covered)
                 {
                     // Only the DOB age is audited, and only when the DOB alone meets the
                     // requirement. A pass that comes from a manual confirmation is audited with a
@@ -672,7 +672,7 @@ namespace Dormetor.AgeVerification.Pos
 
                 // The session already holds a DOB below some required age. The dialog opens on
                 // that under-age result instead of a blank scan prompt.
-                if (decision == AgeGateDecision.BlockedAlreadyUnderAge)
+                if (decision == AgeGateDecision.SavedDobTooYoung)
                 {
                     var failingDob = _ageSession.VerifiedDob!.Value;
                     dialog.ShowUnderAgeResult(null, failingDob, Dormetor.Domain.AgeVerification.ComputeAge(failingDob, nowOffset));
@@ -811,10 +811,10 @@ namespace Dormetor.AgeVerification.Pos
 
                     switch (action)
                     {
-                        case ScannedIdAction.AttachMatch:
+                        case ScannedIdAction.AttachHolder:
                             _transaction.Customer_Add(match.AccountNumber, false);
                             break;
-                        case ScannedIdAction.ConfirmSwitch:
+                        case ScannedIdAction.BelongsToOther:
                             if (RHMessageBox.Show(
                                     "This ID belongs to " + match.FirstName + " " + match.LastName
                                     + ", not " + current.FirstName + " " + current.LastName
@@ -825,11 +825,11 @@ namespace Dormetor.AgeVerification.Pos
                                 _transaction.Customer_Add(match.AccountNumber, false);
                             }
                             break;
-                        case ScannedIdAction.CurrentHasOtherId:
+                        case ScannedIdAction.CurrentHasDifferentId:
                             RHMessageBox.Show(current.FirstName + " " + current.LastName
                                 + " already has a different ID saved. Their profile was not changed.");
                             break;
-                        case ScannedIdAction.ConfirmNameMismatch:
+                        case ScannedIdAction.ConfirmLinkToCurrent:
                             if (RHMessageBox.Show(
                                     "The name on this ID (" + scanned.FirstName + " " + scanned.LastName
                                     + ") does not match " + current.FirstName + " " + current.LastName
@@ -910,7 +910,7 @@ namespace Dormetor.AgeVerification.Pos
         private bool IsCovered(ITransactionItem item, IReadOnlyList<AgeRestrictionRule> rules)
         {
             return item.Quantity <= 0
-                || _ageSession.Evaluate(RequiredAgeFor(item, rules), DateTimeOffset.Now) == AgeGateDecision.Allow;
+                || _ageSession.Evaluate(RequiredAgeFor(item, rules), DateTimeOffset.Now) == AgeGateDecision.Covered;
         }
 
         /// <summary>
@@ -979,22 +979,22 @@ namespace Dormetor.AgeVerification.Pos
                 }
 
                 var row = new EaivSubmissionRow(
-                    submissionId: Guid.NewGuid(),
-                    environmentMode: mode,
-                    accountNumber: loyaltyCustomer.AccountNumber,
-                    firstName: scanned.FirstName,
-                    lastName: scanned.LastName,
-                    address1: scanned.Street,
-                    city: scanned.City,
-                    state: scanned.State,
-                    zip: scanned.PostalCode,
-                    birthDate: scanned.DateOfBirth.Value.ToString("MM/dd/yyyy"),
-                    email: loyaltyCustomer.EmailAddress,
-                    dateQueued: DateTime.UtcNow,
-                    dateSubmitted: null,
-                    status: "Pending",
-                    responseMessage: null,
-                    attemptCount: 0);
+                    RequestGuid: Guid.NewGuid(),
+                    OperatingMode: mode,
+                    AccountNumber: loyaltyCustomer.AccountNumber,
+                    FirstName: scanned.FirstName,
+                    LastName: scanned.LastName,
+                    Address1: scanned.Street,
+                    City: scanned.City,
+                    State: scanned.State,
+                    Zip: scanned.PostalCode,
+                    DateOfBirth: scanned.DateOfBirth.Value.ToString("MM/dd/yyyy"),
+                    Email: loyaltyCustomer.EmailAddress,
+                    CreatedAt: DateTime.UtcNow,
+                    SentAt: null,
+                    Status: "Pending",
+                    LastError: null,
+                    Attempts: 0);
 
                 _eaivSubmissionRepository.Enqueue(row);
                 Log("EAIV submission queued from age-gate scan for " + MaskAccountNumber(loyaltyCustomer.AccountNumber) + " (" + mode + ").");
@@ -1088,11 +1088,11 @@ namespace Dormetor.AgeVerification.Pos
             try
             {
                 _ageVerificationAuditLogRepository.Append(AgeVerificationAuditEntry.Create(
-                    employeeId: "unknown",
-                    transactionDateTime: DateTime.UtcNow,
-                    transactionId: _transaction.Transaction_Number.ToString(),
+                    cashierId: "unknown",
+                    timestamp: DateTime.UtcNow,
+                    transactionNumber: _transaction.Transaction_Number.ToString(),
                     itemLookupCode: itemLookupCode,
-                    requiredAge: requiredAge,
+                    minimumAgeRequired: requiredAge,
                     computedAge: computedAge,
                     result: result));
             }

@@ -4,6 +4,7 @@ using RetailHero.POS.Core.Shared.Contracts.Arguments;
 using RetailHero.POS.Core.Shared.Contracts.Models;
 using Dormetor.Licensing;
 using Dormetor.Licensing.Client;
+using Dormetor.Pos.Dialogs;
 using System;
 using System.Threading.Tasks;
 

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using RetailHero.POS.Core.Shared.BaseClasses;
 using Dormetor.Licensing.Client;
+using Dormetor.Pos.Dialogs;
 
 namespace Dormetor.AgeVerification.Pos.Dialogs;
 
