@@ -51,14 +51,10 @@ public partial class ChangePasswordWindow : Window
 
         var newPassword = NewPasswordBox.Password;
         // The same rules as choosing a password at sign-in.
-        if (string.IsNullOrEmpty(newPassword) || newPassword.Length < 8)
+        var problem = LoginWindow.NewPasswordProblem(newPassword, ConfirmPasswordBox.Password);
+        if (problem is not null)
         {
-            StatusText.Text = "Password must be at least 8 characters.";
-            return;
-        }
-        if (newPassword != ConfirmPasswordBox.Password)
-        {
-            StatusText.Text = "Passwords do not match.";
+            StatusText.Text = problem;
             return;
         }
 

@@ -134,15 +134,10 @@ namespace Dormetor.Admin
             if (_resolvedCashier is null) return;
 
             var newPassword = NewPasswordBox.Password;
-            // Requires at least 8 characters, and the confirm box must match.
-            if (string.IsNullOrEmpty(newPassword) || newPassword.Length < 8)
+            var problem = NewPasswordProblem(newPassword, ConfirmPasswordBox.Password);
+            if (problem is not null)
             {
-                StatusText.Text = "Password must be at least 8 characters.";
-                return;
-            }
-            if (newPassword != ConfirmPasswordBox.Password)
-            {
-                StatusText.Text = "Passwords do not match.";
+                StatusText.Text = problem;
                 return;
             }
 
@@ -158,6 +153,23 @@ namespace Dormetor.Admin
             }
 
             CompleteLogin(_resolvedCashier);
+        }
+
+        /// <summary>
+        /// Requires at least 8 characters, and the confirm box must match. Null when the new
+        /// password passes; ChangePasswordWindow applies the same rules.
+        /// </summary>
+        internal static string? NewPasswordProblem(string newPassword, string confirmation)
+        {
+            if (string.IsNullOrEmpty(newPassword) || newPassword.Length < 8)
+            {
+                return "Password must be at least 8 characters.";
+            }
+            if (newPassword != confirmation)
+            {
+                return "Passwords do not match.";
+            }
+            return null;
         }
 
         private void LoginButton_Click(object sender, RoutedEventArgs e)
