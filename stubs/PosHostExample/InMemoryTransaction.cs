@@ -67,10 +67,7 @@ public sealed class InMemoryTransaction : ITransaction
     public void Begin()
     {
         Transaction_Number++;
-        _items.Clear();
-        SelectedItem = null;
-        Customer = null;
-        Transaction_Comment = null;
+        ClearSale();
         IsTendered = false;
         TransactionState = TransactionState.Started;
         TransactionEvent_Begin?.Invoke();
@@ -126,11 +123,16 @@ public sealed class InMemoryTransaction : ITransaction
     public void Cancel()
     {
         TransactionEvent_Cancelled?.Invoke();
+        ClearSale();
+        TransactionState = TransactionState.Posted;
+    }
+
+    private void ClearSale()
+    {
         _items.Clear();
         SelectedItem = null;
         Customer = null;
         Transaction_Comment = null;
-        TransactionState = TransactionState.Posted;
     }
 
     /// <summary>The example has no customer table: a customer is its account number, with an ID

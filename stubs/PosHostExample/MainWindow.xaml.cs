@@ -61,6 +61,7 @@ public partial class MainWindow : Window
         _transaction.ItemEvent_Added += (item, e) => ShowSale();
         _transaction.ItemEvent_Changed += (item, e) => ShowSale();
         _transaction.ItemEvent_Deleted += (item, e) => ShowSale();
+        // The sale's own events refresh the window, for what the cashier and the plug-ins change.
         _transaction.CustomerEvent_Selected += (customer, e) => ShowSale();
         ShowSale();
     }
@@ -85,7 +86,6 @@ public partial class MainWindow : Window
             return;
         }
         _transaction.Scan(LookupCodeBox.Text.Trim(), DescriptionBox.Text.Trim(), price, quantity);
-        ShowSale();
     }
 
     private void SelectCustomer_Click(object sender, RoutedEventArgs e)
@@ -100,7 +100,6 @@ public partial class MainWindow : Window
             return;
         }
         _transaction.Customer_Add(AccountNumberBox.Text.Trim(), false);
-        ShowSale();
     }
 
     /// <summary>The four loyalty keys: each button's Tag is its command string.</summary>

@@ -6,14 +6,10 @@ namespace RetailHero.POS.Core.Shared.BaseClasses;
 
 public class BaseRHControl : UserControl
 {
-    /// <summary>The view model that Init created; RHDialog closes when it asks to.</summary>
-    internal RHDialogViewModelBase? ViewModel { get; private set; }
-
     /// <summary>Creates the view model through OnCreateViewModel and makes it the DataContext.</summary>
     public void Init(object? parameter)
     {
-        ViewModel = OnCreateViewModel();
-        DataContext = ViewModel;
+        DataContext = OnCreateViewModel();
     }
 
     protected virtual RHDialogViewModelBase? OnCreateViewModel()

@@ -40,7 +40,8 @@ public class RHDialog
             }
         }
 
-        var viewModel = content.ViewModel;
+        // The view model that Init made the DataContext; the window closes when it asks to.
+        var viewModel = content.DataContext as RHDialogViewModelBase;
         if (viewModel != null)
         {
             viewModel.CloseRequested += onCloseRequested;
