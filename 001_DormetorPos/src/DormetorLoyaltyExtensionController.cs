@@ -355,8 +355,8 @@ INSERT INTO [CustomButtons]
                     return;
                 }
 
-                // Every custom button re-checks the license live, so the cached status never
-                // decides this on its own.
+                // Each of this extension's four buttons re-checks the license live, so the cached
+                // status never decides this on its own.
                 var liveStatus = GetLiveLicenseStatus();
                 if (liveStatus != LicenseStatus.Active)
                 {

@@ -345,7 +345,7 @@ CREATE TABLE dbo.EaivSubmission (
     Email         nvarchar(256)    NULL,
     CreatedAt     datetime2        NOT NULL,
     SentAt        datetime2        NULL,
-    Status        nvarchar(200)    NOT NULL,
+    Status        nvarchar(max)    NOT NULL,
     LastError     nvarchar(max)    NULL,
     Attempts      int              NOT NULL
 );

@@ -172,6 +172,13 @@ public partial class App : Application
             return;
         }
 
+        // Startup goes straight on to sign-in, so the new connection is set for this session here.
+        var settings = connection.Settings!;
+        AppConnection.ConnectionString = settings.ToConnectionString();
+        AppConnection.ItemTable = settings.EffectiveItemTable;
+        AppConnection.DepartmentTable = settings.EffectiveDepartmentTable;
+        AppConnection.CategoryTable = settings.EffectiveCategoryTable;
+
         if (!SignIn())
         {
             Shutdown();

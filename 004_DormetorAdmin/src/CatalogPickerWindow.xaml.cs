@@ -73,9 +73,16 @@ public partial class CatalogPickerWindow
             // when the list is replaced.
             foreach (var item in items.Where(i => _initiallySelectedIds.Contains(i.Id)))
             {
-                // In single-select mode, adding more than one preselected id leaves only one
-                // selected.
-                EntriesList.SelectedItems.Add(item);
+                // SelectedItems.Add throws in single-select mode, so there the item is set as
+                // SelectedItem; of several preselected ids the last one stays selected.
+                if (_multiSelect)
+                {
+                    EntriesList.SelectedItems.Add(item);
+                }
+                else
+                {
+                    EntriesList.SelectedItem = item;
+                }
             }
         }
         catch (Exception ex)

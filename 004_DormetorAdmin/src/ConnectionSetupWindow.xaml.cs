@@ -6,8 +6,8 @@ namespace Dormetor.Admin;
 
 /// <summary>
 /// Modal SQL connection setup, for the first run, a saved connection that failed, and Settings >
-/// Change Database Connection. DialogResult = true means the connection was tested, saved and set
-/// on AppConnection.
+/// Change Database Connection. DialogResult = true means the connection was tested and saved; it
+/// takes effect where the caller sets it on AppConnection (at startup; from Settings, at restart).
 /// </summary>
 public partial class ConnectionSetupWindow : Window
 {
@@ -16,6 +16,9 @@ public partial class ConnectionSetupWindow : Window
     /// never shown, so SQL authentication asks for it again.
     /// </summary>
     private readonly SharedConnectionSettings? _existing;
+
+    /// <summary>The settings tested and saved, once DialogResult is true.</summary>
+    public SharedConnectionSettings? Settings { get; private set; }
 
     public ConnectionSetupWindow(SharedConnectionSettings? existing)
     {
@@ -64,7 +67,6 @@ public partial class ConnectionSetupWindow : Window
         }
 
         SharedConnectionSettings settings;
-        string connectionString;
         try
         {
             // Only the encrypted password is kept in the settings.
@@ -77,9 +79,8 @@ public partial class ConnectionSetupWindow : Window
                 _existing?.ItemTable,
                 _existing?.DepartmentTable,
                 _existing?.CategoryTable);
-            connectionString = settings.ToConnectionString();
             // Schema install doubles as the connection test, as at startup.
-            AppConnection.EnsureSchemaInstalled(connectionString);
+            AppConnection.EnsureSchemaInstalled(settings.ToConnectionString());
         }
         catch (Exception exception)
         {
@@ -97,11 +98,7 @@ public partial class ConnectionSetupWindow : Window
             return;
         }
 
-        // The caller goes straight on to sign-in, so the process-wide connection is set here.
-        AppConnection.ConnectionString = connectionString;
-        AppConnection.ItemTable = settings.EffectiveItemTable;
-        AppConnection.DepartmentTable = settings.EffectiveDepartmentTable;
-        AppConnection.CategoryTable = settings.EffectiveCategoryTable;
+        Settings = settings;
 
         DialogResult = true;
         Close();

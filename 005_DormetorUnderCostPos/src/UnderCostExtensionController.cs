@@ -281,8 +281,8 @@ namespace Dormetor.UnderCost.Pos
         {
             try
             {
-                // Only Sales transactions are checked. Returns, voids and other types pass
-                // untouched.
+                // Only Sales transactions are checked, and only while the licence is active.
+                // Returns, voids and other types pass untouched.
                 if (_transaction == null || _transaction.Transaction_TransactionType != TransactionType.Sales
                     || GetLiveLicenseStatus() != LicenseStatus.Active)
                 {

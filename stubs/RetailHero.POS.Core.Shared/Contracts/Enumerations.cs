@@ -1,5 +1,5 @@
 // Stand-in for the POS host's SDK (RetailHero.POS.Core.Shared.Enumerations): the members the
-// plug-ins name (one name per thing, /work/shared/joins.md). Not the host's code.
+// plug-ins name, one name per thing. Not the host's code.
 namespace RetailHero.POS.Core.Shared.Enumerations;
 
 public enum TransactionType
