@@ -123,6 +123,10 @@ namespace Dormetor.Domain
             if (!hasEligible)
                 return ValidationResult.Failure("Transaction contains no items from this reward's eligible category.");
 
+            if (context.SelectedProductId is { } selected &&
+                !context.Transaction.LineItems.Any(li => li.ProductId == selected && context.Reward.IsLineItemEligible(li)))
+                return ValidationResult.Failure("The selected product is not an eligible item in this transaction.");
+
             return ValidationResult.Success();
         }
 
@@ -131,7 +135,7 @@ namespace Dormetor.Domain
             var eligible = context.Transaction.LineItems.Where(context.Reward.IsLineItemEligible);
 
             TransactionLineItem pick;
-            // A cashier-chosen product must be an eligible line; otherwise First throws.
+            // Validate has checked that a cashier-chosen product is an eligible line.
             if (context.SelectedProductId is { } selected)
             {
                 pick = eligible.First(li => li.ProductId == selected);
@@ -200,8 +204,8 @@ namespace Dormetor.Domain
             decimal eligibleSubtotal = eligible.Sum(li => li.ExtendedPrice);
 
             // PercentValue is in whole percent: 15 on an eligible subtotal of $40 gives $6 before
-            // the cap; the result is not rounded.
-            decimal discount = eligibleSubtotal * (context.Reward.PercentValue!.Value / 100m);
+            // the cap; the result is rounded to cents, as the allocator's parts are.
+            decimal discount = Math.Round(eligibleSubtotal * (context.Reward.PercentValue!.Value / 100m), 2, MidpointRounding.AwayFromZero);
             if (context.Reward.MaximumDiscountValue is { } cap && discount > cap) discount = cap;
 
             var amounts = ProRataAllocator.Allocate(eligible.Select(li => li.ExtendedPrice).ToList(), discount);

@@ -126,7 +126,7 @@ public static class ScanDataFileWriter
             FormatText(line.SkuDescription, maxLength: MaxSkuDescriptionLength),           // 16 SKU Description
             FormatText(line.UnitOfMeasure),                                                // 17 Unit Of Measure
             FormatQuantity(line.QuantitySold),                                             // 18 Sold Units
-            FormatQuantity(Math.Abs(line.QuantitySold) * line.ConsumerUnitsPerUnit),       // 19 Sold ECUs
+            FormatQuantity(line.QuantitySold * line.ConsumerUnitsPerUnit),                 // 19 Sold ECUs
             hasMpg ? "Y" : "N",                                                            // 20 MPG Flag
             hasMpg ? FormatQuantity(line.QuantitySold) : string.Empty,                     // 21 MPG Sold Units
             hasMpg ? FormatMoney(line.MultipackDiscountAmount) : string.Empty,             // 22 MPG Amount

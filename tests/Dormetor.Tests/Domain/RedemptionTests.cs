@@ -24,6 +24,9 @@ public class RedemptionTests
         Assert.Equal(6m, result.DiscountAmount);
         Assert.Equal(new[] { ("A", 1.5m), ("B", 4.5m) }, result.LineItemAdjustments.Select(a => (a.ProductId, a.Amount)));
         Assert.Equal(5m, new PercentageDiscountStrategy().Apply(Context(reward.WithMaximumDiscountValue(5m), null, Line("A", 40m))).DiscountAmount);
+        // 15% of 10.01 is 1.5015: the discount is rounded to cents, so it equals the sum of the line parts.
+        var odd = new PercentageDiscountStrategy().Apply(Context(reward, null, Line("A", 3.33m), Line("B", 6.68m)));
+        Assert.Equal((1.50m, 1.50m), (odd.DiscountAmount, odd.LineItemAdjustments.Sum(a => a.Amount)));
     }
 
     [Theory]
@@ -84,6 +87,7 @@ public class RedemptionTests
         Assert.False(Ok(new PercentageDiscountStrategy(), Percent10.WithEligibleProducts("Z")));
         Assert.False(Ok(new FixedDollarDiscountStrategy(), Reward("FixedDollarDiscount")));
         Assert.False(Ok(new FreeItemStrategy(), Reward("FreeItem")));
+        Assert.False(new FreeItemFromCategoryStrategy().Validate(Context(Reward("FreeItemFromCategory").WithEligibleCategories("C1"), "Z", line)).IsValid);
         Assert.False(Ok(new FreeItemFromCategoryStrategy(), Reward("FreeItemFromCategory").WithEligibleCategories("C9")));
         Assert.False(Ok(new BuyXGetYPointsStrategy(), Reward("BuyXGetYPoints")));
         Assert.True(Ok(new BuyXGetYPointsStrategy(), Reward("BuyXGetYPoints").WithBuyXGetY(2, 1), Line("B", 1m)));

@@ -72,5 +72,8 @@ public class ScanDataTests
 
         Assert.StartsWith("2|2|9.00|Main St Store\n", file);
         Assert.Equal("0|0|0.00|Provider X\n", ScanDataFileWriter.Build(Array.Empty<ScanDataEnrichedLine>(), Settings, new DateTime(2025, 9, 13)));
+        // A return counts negative in both sold units and sold ECUs.
+        var returned = Rows(ScanDataFileWriter.Build(new[] { Line(9, "1", -2m, 5m) }, Settings, new DateTime(2025, 9, 13)))[0];
+        Assert.Equal(new[] { "-2", "-2" }, returned[17..19]);
     }
 }
