@@ -12,17 +12,17 @@ namespace Dormetor.Data.Talrizo
             string cycleCode,
             DateTime pulledAt)
         {
-            // Every allowance list is flattened across all companies and requests, so the lookups
-            // below match on SKU GUID alone and ignore operating company.
+            // Every allowance list is flattened across each company's requests and kept by operating
+            // company, so the lookups below match on SKU GUID within the product's own company.
             var perUnitByUpc = snapshot.PricePromotions
-                .SelectMany(r => r.Result.PerUnitAllowances ?? Array.Empty<TalrizoPerUnitAllowanceDto>())
-                .ToList();
+                .SelectMany(r => (r.Result.PerUnitAllowances ?? Array.Empty<TalrizoPerUnitAllowanceDto>()).Select(a => (r.OperatingCompany, a)))
+                .ToLookup(x => x.OperatingCompany, x => x.a);
             var otherByUpc = snapshot.PricePromotions
-                .SelectMany(r => r.Result.OtherAllowances ?? Array.Empty<TalrizoOtherAllowanceDto>())
-                .ToList();
+                .SelectMany(r => (r.Result.OtherAllowances ?? Array.Empty<TalrizoOtherAllowanceDto>()).Select(a => (r.OperatingCompany, a)))
+                .ToLookup(x => x.OperatingCompany, x => x.a);
             var loyaltyByUpc = snapshot.LoyaltyFundAllowances
-                .SelectMany(r => r.Result.LoyaltyAllowances ?? Array.Empty<TalrizoLoyaltyAllowanceDto>())
-                .ToList();
+                .SelectMany(r => (r.Result.LoyaltyAllowances ?? Array.Empty<TalrizoLoyaltyAllowanceDto>()).Select(a => (r.OperatingCompany, a)))
+                .ToLookup(x => x.OperatingCompany, x => x.a);
 
             var rows = new List<TalrizoPricingCacheRow>();
 
@@ -68,9 +68,9 @@ namespace Dormetor.Data.Talrizo
 
                     // Takes the first allowance whose SKU list holds this GUID; later matches for
                     // the same SKU are ignored.
-                    var perUnit = FindBySkuGuid(perUnitByUpc, a => a.SKUGUID, product.SKUGUID);
-                    var other = FindBySkuGuid(otherByUpc, a => a.SKUGUID, product.SKUGUID);
-                    var loyalty = FindBySkuGuid(loyaltyByUpc, a => a.SKUGUID, product.SKUGUID);
+                    var perUnit = FindBySkuGuid(perUnitByUpc[operatingCompany].ToList(), a => a.SKUGUID, product.SKUGUID);
+                    var other = FindBySkuGuid(otherByUpc[operatingCompany].ToList(), a => a.SKUGUID, product.SKUGUID);
+                    var loyalty = FindBySkuGuid(loyaltyByUpc[operatingCompany].ToList(), a => a.SKUGUID, product.SKUGUID);
 
                     var packings = product.Packings ?? Array.Empty<TalrizoPackingDto>();
                     // Computed once per product because parent links only ever point to packings

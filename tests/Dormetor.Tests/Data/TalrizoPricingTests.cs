@@ -36,6 +36,12 @@ public class TalrizoPricingTests
         Assert.Equal((null, 1.00m, "LP01"), (pack.LoyaltyAmount, carton.LoyaltyAmount, carton.LoyaltyPromotionCode));
         // The price-promotion entry carries no cycle code, so the pull's own one is used.
         Assert.Equal(("202503", "0004", "RCN1"), (pack.CycleCode, pack.OperatingCompany, pack.Rcn));
+
+        // Another company carrying the same SKU gets its own allowances, not the first company's.
+        var otherPrices = new TalrizoPricingResultDto(new[] { product }, new[] { new TalrizoPerUnitAllowanceDto(new[] { "SKU1" }, null, 9.00m, null, null) }, null, null);
+        var twoCompanies = snapshot with { PricePromotions = new[] { snapshot.PricePromotions[0], new TalrizoPricingResultWithCompanyDto("0005", null, otherPrices) } };
+        var otherPack = TalrizoPricingMapper.MapToRows(twoCompanies, "RCN1", "202503", DateTime.UtcNow).Single(r => r.OperatingCompany == "0005" && r.Upc == "000000000017");
+        Assert.Equal((9.00m, null, null), (otherPack.Msrp, otherPack.MultipackAmount, otherPack.LoyaltyAmount));
     }
 
     [Fact]
