@@ -137,9 +137,21 @@ public partial class AccessControlView : UserControl
             ?.FirstOrDefault(r => string.Equals(r.RoleName, roleName, StringComparison.OrdinalIgnoreCase));
 
         // Features not configured for this role yet show as None.
-        Dictionary<FeatureKey, PermissionLevel> existingPermissions = _repository.GetAllFeaturePermissions()
-            .Where(p => string.Equals(p.RoleName, roleName, StringComparison.OrdinalIgnoreCase))
-            .ToDictionary(p => p.FeatureKey, p => p.Level);
+        Dictionary<FeatureKey, PermissionLevel> existingPermissions;
+        try
+        {
+            existingPermissions = _repository.GetAllFeaturePermissions()
+                .Where(p => string.Equals(p.RoleName, roleName, StringComparison.OrdinalIgnoreCase))
+                .ToDictionary(p => p.FeatureKey, p => p.Level);
+        }
+        catch (Exception ex)
+        {
+            // The editor still shows the previous role's values, so they must not be saved as
+            // this role's.
+            SaveRoleButton.IsEnabled = false;
+            StatusText.Text = "Could not load: " + ex.Message;
+            return;
+        }
 
         try
         {
@@ -174,10 +186,18 @@ public partial class AccessControlView : UserControl
 
         // Only a save that turns Full Admin off can drop the count to zero, so the check is
         // skipped when granting.
-        if (!granted && WouldLeaveZeroFullAdminRoles(roleName, granted) &&
-            MessageBox.Show("Saving this would leave NO role configured as Full Admin. If every cashier only holds roles with no Full Admin access, nobody will be able to open Access Control again to fix it.\n\nSave anyway?",
-                "DORMETOR Admin", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+        try
+        {
+            if (!granted && WouldLeaveZeroFullAdminRoles(roleName, granted) &&
+                MessageBox.Show("Saving this would leave NO role configured as Full Admin. If every cashier only holds roles with no Full Admin access, nobody will be able to open Access Control again to fix it.\n\nSave anyway?",
+                    "DORMETOR Admin", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+                return;
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = "Save failed: " + ex.Message;
             return;
+        }
 
         // If this role is a full admin, the whole per-feature grid is irrelevant (Full Admin bypasses
         // every individual grid) -- save a clean slate of zero explicit grants. Otherwise, save only
@@ -213,15 +233,23 @@ public partial class AccessControlView : UserControl
 
         // Removing a role is treated as setting it to not Full Admin, since a deleted role no
         // longer counts toward the total.
-        if (WouldLeaveZeroFullAdminRoles(roleName, isFullAdminAfterChange: false))
+        try
         {
-            if (MessageBox.Show($"Removing \"{roleName}\"'s configuration would leave NO role configured as Full Admin.\n\nRemove anyway?",
+            if (WouldLeaveZeroFullAdminRoles(roleName, isFullAdminAfterChange: false))
+            {
+                if (MessageBox.Show($"Removing \"{roleName}\"'s configuration would leave NO role configured as Full Admin.\n\nRemove anyway?",
+                        "DORMETOR Admin", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+                    return;
+            }
+            else if (MessageBox.Show($"Remove \"{roleName}\"'s Access Control configuration? It will default to None on every feature (unless the whole table becomes empty again, which would make it Full Admin - the bootstrap default).",
                     "DORMETOR Admin", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
                 return;
         }
-        else if (MessageBox.Show($"Remove \"{roleName}\"'s Access Control configuration? It will default to None on every feature (unless the whole table becomes empty again, which would make it Full Admin - the bootstrap default).",
-                "DORMETOR Admin", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+        catch (Exception ex)
+        {
+            StatusText.Text = "Remove failed: " + ex.Message;
             return;
+        }
 
         try
         {

@@ -102,6 +102,8 @@ namespace Dormetor.Admin
             catch (Exception exception)
             {
                 StatusText.Text = $"Could not check this cashier's Admin login: {exception.Message}";
+                CashierNumberPanel.IsEnabled = true;
+                ContinueButton.Visibility = Visibility.Visible;
                 return;
             }
 
