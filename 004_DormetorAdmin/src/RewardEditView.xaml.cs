@@ -89,13 +89,14 @@ namespace Dormetor.Admin
             StackingGroupBox.Clear();
             IsEnabledBox.IsChecked = true;
             IsStackableBox.IsChecked = false;
+            RewardTypeBox.SelectedItem = null;
         }
 
         private void LoadReward(Reward reward)
         {
             NameBox.Text = reward.Name;
             // Assigning SelectedItem raises SelectionChanged if the type is in the list. An
-            // unknown type leaves the selection unchanged.
+            // unknown type leaves the selection null, as ResetEditor left it.
             RewardTypeBox.SelectedItem = reward.RewardType;
             // Values are written in invariant culture, so the invariant-culture parsing on save
             // reads them back the same way. For example, 12.5 stays "12.5" rather than "12,5".
@@ -325,7 +326,8 @@ namespace Dormetor.Admin
             reward = reward.WithEligibleProducts(FormParse.SplitIds(EligibleProductIdsBox.Text));
             reward = reward.WithEligibleDepartments(FormParse.SplitIds(EligibleDepartmentIdsBox.Text));
             reward = reward.WithEligibleCategories(FormParse.SplitIds(EligibleCategoryIdsBox.Text));
-            reward = reward.WithRewardProducts(FormParse.SplitIds(RewardProductIdsBox.Text));
+            // Reward products are read only for FreeItem, the one type that shows their box.
+            reward = reward.WithRewardProducts(rewardType == "FreeItem" ? FormParse.SplitIds(RewardProductIdsBox.Text) : []);
 
             // Blank or whitespace-only text is stored as null rather than an empty group name.
             // Other text is trimmed, so " A " becomes "A".

@@ -419,9 +419,9 @@ public partial class ScanDataView : UserControl
         ManualProductCategoryText.Text = row.CategoryId is null ? string.Empty : row.CategoryDisplay;
         ManualProductManufacturerBox.Text = row.Manufacturer;
         ManualProductUnitOfMeasureComboBox.Text = row.UnitOfMeasure;
-        ManualProductConsumerUnitsBox.Text = row.ConsumerUnitsPerUnit.ToString(CultureInfo.InvariantCulture);
+        ManualProductConsumerUnitsBox.Text = row.ConsumerUnitsPerUnit.ToString(CultureInfo.CurrentCulture);
         ManualProductParentUpcBox.Text = row.ParentUpc ?? string.Empty;
-        ManualProductParentQuantityBox.Text = row.ParentUnitQuantity?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+        ManualProductParentQuantityBox.Text = row.ParentUnitQuantity?.ToString(CultureInfo.CurrentCulture) ?? string.Empty;
     }
 
     private void ClearManualProductFormButton_Click(object sender, RoutedEventArgs e)
@@ -788,9 +788,16 @@ public partial class ScanDataView : UserControl
         var dialog = new SaveFileDialog { FileName = _lastGeneratedFileName, Filter = "All files (*.*)|*.*" };
         if (dialog.ShowDialog() == true)
         {
-            // The file is written as UTF-8 without a byte order mark.
-            File.WriteAllText(dialog.FileName, _lastGeneratedFileContent, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
-            StatusMessage.Show(FileStatusText, $"Saved to {dialog.FileName}.", ok: true);
+            try
+            {
+                // The file is written as UTF-8 without a byte order mark.
+                File.WriteAllText(dialog.FileName, _lastGeneratedFileContent, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+                StatusMessage.Show(FileStatusText, $"Saved to {dialog.FileName}.", ok: true);
+            }
+            catch (Exception ex)
+            {
+                StatusMessage.Show(FileStatusText, $"Save failed: {ex.Message}", ok: false);
+            }
         }
     }
 

@@ -312,25 +312,35 @@ public partial class TalrizoPricingView : UserControl
         // e.EditingElement is the cell's TextBox while it's editing (DataGridTextColumn
         // wraps a bound TextBox).
         var value = ((TextBox)e.EditingElement).Text.Trim();
-        // An empty cell clears the override, and the effective price falls back to MSRP.
-        if (value.Length == 0)
+        try
         {
-            _pricingRepository.SaveManualPrice(row.Upc, null);
-            return;
-        }
+            // An empty cell clears the override, and the effective price falls back to MSRP.
+            if (value.Length == 0)
+            {
+                _pricingRepository.SaveManualPrice(row.Upc, null);
+                return;
+            }
 
-        // Zero is accepted as a manual price; negatives and non-invariant formats such as "5,49"
-        // are rejected, and the edit is cancelled.
-        if (!decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var price) || price < 0)
+            // Zero is accepted as a manual price; negatives and non-invariant formats such as
+            // "5,49" are rejected, and the edit is cancelled.
+            if (!decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var price) || price < 0)
+            {
+                MessageBox.Show($"'{value}' is not a valid price.", "DORMETOR Admin");
+                e.Cancel = true;
+                return;
+            }
+
+            // Persist and leave the cell showing the typed text itself - EffectivePrice reads
+            // that same ManualPriceInput, so there is no need to reload the whole grid.
+            _pricingRepository.SaveManualPrice(row.Upc, price);
+        }
+        catch (Exception ex)
         {
-            MessageBox.Show($"'{value}' is not a valid price.", "DORMETOR Admin");
+            // A failed save cancels the edit too, so the cell never shows a price that wasn't
+            // saved.
+            StatusMessage.Show(StatusText, $"Could not save manual price: {ex.Message}", ok: false);
             e.Cancel = true;
-            return;
         }
-
-        // Persist and leave the cell showing the typed text itself - EffectivePrice reads
-        // that same ManualPriceInput, so there is no need to reload the whole grid.
-        _pricingRepository.SaveManualPrice(row.Upc, price);
     }
 
     private async void PostToItemButton_Click(object sender, RoutedEventArgs e)
@@ -569,7 +579,7 @@ public partial class TalrizoPricingView : UserControl
             // A child needs both a parent UPC and a quantity. A row with either missing is left
             // unlinked without being reported.
             var parentUpc = row.Source.ParentUpc;
-            if (parentUpc is null)
+            if (string.IsNullOrWhiteSpace(parentUpc))
             {
                 continue;
             }

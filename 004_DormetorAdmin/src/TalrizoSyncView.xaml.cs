@@ -176,17 +176,24 @@ public partial class TalrizoSyncView : UserControl
         // Resets the colour from any earlier success or error before showing the in-progress text.
         StatusText.Foreground = (Brush)FindResource("TextPrimaryBrush");
         StatusText.Text = "Working...";
+        PullPricingButton.IsEnabled = false;
+        SubmitEaivButton.IsEnabled = false;
 
         try
         {
-            // Buttons stay enabled while this runs, so a second click starts a second concurrent
-            // action.
+            // Both buttons stay disabled while this runs, so a second click can't start a second
+            // concurrent action.
             string message = await action();
             StatusMessage.Show(StatusText, message, ok: true);
         }
         catch (Exception ex)
         {
             StatusMessage.Show(StatusText, "Failed: " + ex.Message, ok: false);
+        }
+        finally
+        {
+            PullPricingButton.IsEnabled = true;
+            SubmitEaivButton.IsEnabled = true;
         }
     }
 }
