@@ -45,7 +45,8 @@ public partial class AgeGateDialog : BaseRHControl
     /// </summary>
     public string? ScannedCustomerName { get; private set; }
 
-    /// <summary>Every ID successfully scanned during this dialog (passes AND underage refusals).</summary>
+    /// <summary>Every ID successfully scanned during this dialog (passes AND underage refusals),
+    /// except one that closes it mid-scan: that one is handed over by LateScanCompleted.</summary>
     public IReadOnlyList<ScannedIdData> ScannedIds => _scannedIds;
 
     /// <summary>Every computed age that fell short of the gate (a refused attempt).</summary>
