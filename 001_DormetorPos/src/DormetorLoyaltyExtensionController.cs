@@ -1129,9 +1129,10 @@ INSERT INTO [CustomButtons]
         /// No-op when the EAIV mode is Off, without a verified ID scan carrying a
         /// complete address, or when DOB or email is missing.
         /// Never throws into the sign-up flow - a queue insert failure must not undo
-        /// a successful customer creation; caught and logged instead.
+        /// a successful customer creation; caught and logged instead. Returns true only when the
+        /// submission was queued.
         /// </summary>
-        private void TryEnqueueEaivSubmission(PosCustomerRecord record, bool idScanVerified)
+        private bool TryEnqueueEaivSubmission(PosCustomerRecord record, bool idScanVerified)
         {
             var accountNumber = record.AccountNumber;
             var firstName = record.FirstName;
@@ -1146,7 +1147,7 @@ INSERT INTO [CustomButtons]
                 // stored on the row.
                 if (string.Equals(operatingMode, "Off", StringComparison.OrdinalIgnoreCase))
                 {
-                    return;
+                    return false;
                 }
 
                 // Identity is only certified when a verified scan with a complete
@@ -1161,14 +1162,14 @@ INSERT INTO [CustomButtons]
                 if (!hasCompleteScannedAddress)
                 {
                     Log($"EAIV submission skipped for {MaskAccountNumber(accountNumber)}: no verified ID scan, cannot certify identity verification.");
-                    return;
+                    return false;
                 }
 
                 // DOB and email are both required for the submission.
                 if (dateOfBirth is null || string.IsNullOrWhiteSpace(email))
                 {
                     Log($"EAIV submission skipped for {MaskAccountNumber(accountNumber)}: AGDC requires DOB and email, one or both missing.");
-                    return;
+                    return false;
                 }
 
                 var row = new EaivSubmissionRow(
@@ -1191,10 +1192,12 @@ INSERT INTO [CustomButtons]
 
                 _eaivSubmissionRepository.Enqueue(row);
                 Log($"EAIV submission queued for {MaskAccountNumber(accountNumber)} ({operatingMode}).");
+                return true;
             }
             catch (Exception ex)
             {
                 Log($"TryEnqueueEaivSubmission failed: {ex}");
+                return false;
             }
         }
 
@@ -1258,9 +1261,13 @@ INSERT INTO [CustomButtons]
                 new DateTimeOffset(parsedDate, TimeSpan.Zero),
                 null);
 
-            // TryEnqueueEaivSubmission catches its own errors and can skip silently, so this
-            // always returns true once validation has passed.
-            TryEnqueueEaivSubmission(record, dialogControl.IdScanVerified);
+            // TryEnqueueEaivSubmission catches its own errors and skips with only a log line, so
+            // its result decides whether the dialog closes.
+            if (!TryEnqueueEaivSubmission(record, dialogControl.IdScanVerified))
+            {
+                dialogControl.ShowValidationMessage("The verification was not queued: EAIV is Off, the ID scan has no complete address, or the queue could not be written.");
+                return false;
+            }
             Log($"EAIV-only verification submitted for {MaskAccountNumber(normalizedPhone.Value)} (no loyalty sign-up).");
             return true;
         }
@@ -1805,10 +1812,9 @@ INSERT INTO [CustomButtons]
 
             try
             {
-                // The lookup is keyed by ItemLookupCode. Two lines with the same code make
-                // ToDictionary throw, which lands in the catch below and leaves the pending list
-                // uncleared.
-                var lineLookup = BuildRealLineLookup().ToDictionary(l => l.Item1, l => l.Item2);
+                // The lookup is keyed by ItemLookupCode. Of two lines with the same code the first
+                // is kept: it is the one that was in the basket when the reward was applied.
+                var lineLookup = BuildRealLineLookup().GroupBy(l => l.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
                 var postedReasonCode = ResolveDiscountReasonCode();
                 foreach (var pending in _pendingRedemptions)
                 {
@@ -1863,7 +1869,7 @@ INSERT INTO [CustomButtons]
             {
                 // Keyed by ItemLookupCode, the same as for rewards, so the same duplicate-code
                 // rule applies.
-                var lineLookup = BuildRealLineLookup().ToDictionary(l => l.Item1, l => l.Item2);
+                var lineLookup = BuildRealLineLookup().GroupBy(l => l.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
                 var postedReasonCode = ResolveDiscountReasonCode();
                 foreach (var pending in _pendingCustomRedemptions)
                 {
