@@ -116,7 +116,11 @@ public partial class ScanDataView : UserControl
             : "Automatic weekly upload is off - enable the Scan Data extension above to turn it on (the scheduled task itself always installs when this app runs, but skips uploading while disabled).";
     }
 
-    private void RefreshUploadHistoryButton_Click(object sender, RoutedEventArgs e) => LoadUploadHistory();
+    private void RefreshUploadHistoryButton_Click(object sender, RoutedEventArgs e)
+    {
+        try { LoadUploadHistory(); }
+        catch (Exception ex) { StatusMessage.Show(RetryStatusText, $"Could not load the upload history: {ex.Message}", ok: false); }
+    }
 
     private void UploadHistoryGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -156,7 +160,7 @@ public partial class ScanDataView : UserControl
         catch (Exception ex)
         {
             StatusMessage.Show(RetryStatusText, $"Retry failed: {ex.Message}", ok: false);
-            LoadUploadHistory();
+            try { LoadUploadHistory(); } catch { /* the failure is already shown above */ }
         }
         finally
         {
@@ -508,7 +512,9 @@ public partial class ScanDataView : UserControl
 
     private async void PullFromTalrizoButton_Click(object sender, RoutedEventArgs e)
     {
-        var talrizoSettings = _talrizoSettingsRepository.GetPullSettings();
+        TalrizoPullSettings talrizoSettings;
+        try { talrizoSettings = _talrizoSettingsRepository.GetPullSettings(); }
+        catch (Exception ex) { StatusMessage.Show(PullFromTalrizoStatusText, $"Pull failed: {ex.Message}", ok: false); return; }
         // A typed RCN takes precedence over the one saved for Talrizo Sync.
         var rcn = NullIfEmpty(RetailControlNumberBox.Text) ?? talrizoSettings.Rcn;
         if (string.IsNullOrWhiteSpace(rcn))
@@ -809,13 +815,13 @@ public partial class ScanDataView : UserControl
         if (_lastGeneratedFileContent is null || _lastGeneratedFileName is null) { return; }
         if (!ConfirmPossibleDuplicate(_lastGeneratedWeekEndingDate)) { return; }
 
-        // Settings are read here only to name the host in the success message.
-        var settings = _settingsRepository.GetSettings();
         UploadButton.IsEnabled = false;
         FileStatusText.Foreground = (System.Windows.Media.Brush)FindResource("TextPrimaryBrush");
         FileStatusText.Text = "Uploading...";
         try
         {
+            // Settings are read here only to name the host in the success message.
+            var settings = _settingsRepository.GetSettings();
             // The line count recorded is the one taken at Generate time.
             await ScanDataAutoUploadService.UploadAndRecordAsync(
                 AppConnection.ConnectionString,
@@ -845,7 +851,15 @@ public partial class ScanDataView : UserControl
     private static bool ConfirmPossibleDuplicate(DateTime weekEndingDate)
     {
         var repository = new ScanDataUploadHistoryRepository(AppConnection.ConnectionString);
-        if (!repository.HasAnyAttempt(weekEndingDate))
+        bool hasAnyAttempt;
+        try { hasAnyAttempt = repository.HasAnyAttempt(weekEndingDate); }
+        catch (Exception ex)
+        {
+            // Without the history nothing can be sent safely, so the send does not go ahead.
+            MessageBox.Show($"Could not read the upload history: {ex.Message}", "DORMETOR Admin", MessageBoxButton.OK, MessageBoxImage.Error);
+            return false;
+        }
+        if (!hasAnyAttempt)
         {
             return true;
         }
