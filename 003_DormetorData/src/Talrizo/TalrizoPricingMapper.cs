@@ -68,9 +68,9 @@ namespace Dormetor.Data.Talrizo
 
                     // Takes the first allowance whose SKU list holds this GUID; later matches for
                     // the same SKU are ignored.
-                    var perUnit = FindBySkuGuid(perUnitByUpc[operatingCompany].ToList(), a => a.SKUGUID, product.SKUGUID);
-                    var other = FindBySkuGuid(otherByUpc[operatingCompany].ToList(), a => a.SKUGUID, product.SKUGUID);
-                    var loyalty = FindBySkuGuid(loyaltyByUpc[operatingCompany].ToList(), a => a.SKUGUID, product.SKUGUID);
+                    var perUnit = FindBySkuGuid(perUnitByUpc[operatingCompany], a => a.SKUGUID, product.SKUGUID);
+                    var other = FindBySkuGuid(otherByUpc[operatingCompany], a => a.SKUGUID, product.SKUGUID);
+                    var loyalty = FindBySkuGuid(loyaltyByUpc[operatingCompany], a => a.SKUGUID, product.SKUGUID);
 
                     var packings = product.Packings ?? Array.Empty<TalrizoPackingDto>();
                     // Computed once per product because parent links only ever point to packings
@@ -181,7 +181,7 @@ namespace Dormetor.Data.Talrizo
         /// Returns null when no allowance lists the GUID or the list is null.
         /// </summary>
         private static T? FindBySkuGuid<T>(
-            IReadOnlyList<T> allowances,
+            IEnumerable<T> allowances,
             Func<T, IReadOnlyList<string>?> skuGuidSelector,
             string skuGuid) where T : class
             => allowances.FirstOrDefault(a => skuGuidSelector(a)?.Contains(skuGuid) == true);
