@@ -37,7 +37,7 @@ namespace Dormetor.Domain
             {
                 errors.Add("Description is required.");
             }
-            else if (description.Length > 31)
+            else if (description.Length > ScanDataFileWriter.MaxSkuDescriptionLength)
             {
                 // The length check only runs when a description is present, so a blank one reports
                 // "required" and never a length error.
