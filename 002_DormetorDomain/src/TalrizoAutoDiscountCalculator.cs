@@ -60,14 +60,14 @@ public static class TalrizoAutoDiscountCalculator
             .ToDictionary(g => g.Key, g => g.First());
 
         var results = new List<TalrizoDiscountBreakdown>();
-        foreach (var line in snapshot.LineItems.GroupBy(li => li.ProductId))
+        foreach (var productLines in snapshot.LineItems.GroupBy(li => li.ProductId))
         {
-            if (!rulesByProduct.TryGetValue(line.Key, out var rule))
+            if (!rulesByProduct.TryGetValue(productLines.Key, out var rule))
             {
                 continue;
             }
 
-            var rawQty = line.Sum(li => li.Quantity);
+            var rawQty = productLines.Sum(li => li.Quantity);
             // A ConversionFactor that is null or not positive counts as 1. For example 2 cartons
             // with factor 10 count as 20.
             var convertedQty = rawQty * (rule.ConversionFactor is > 0 ? rule.ConversionFactor.Value : 1m);
@@ -87,7 +87,7 @@ public static class TalrizoAutoDiscountCalculator
                 continue;
             }
 
-            var extendedTotal = line.Sum(li => li.ExtendedPrice);
+            var extendedTotal = productLines.Sum(li => li.ExtendedPrice);
             // Over the cap, loyalty is kept first and multipack shrinks. For example a total of 5
             // with multipack 4 and loyalty 3 gives multipack 2 and loyalty 3. Loyalty alone above
             // the total is cut to the total.
@@ -97,7 +97,7 @@ public static class TalrizoAutoDiscountCalculator
                 loyalty = extendedTotal - multipack;
             }
 
-            results.Add(new TalrizoDiscountBreakdown(line.Key, multipack, loyalty));
+            results.Add(new TalrizoDiscountBreakdown(productLines.Key, multipack, loyalty));
         }
 
         return results;
