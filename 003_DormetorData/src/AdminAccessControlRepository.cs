@@ -10,8 +10,8 @@ namespace Dormetor.Data;
 
 // Dapper-based data access for the admin access-control configuration: the Role->Access Level
 // (AdminRoleAccess) and Role->Feature matrix (AdminRoleFeaturePermission). Configuration only,
-// NEVER read on the checkout path (spec 12 Layer 1; spec 05 F036), so no performance target. All
-// SQL is parameterized (spec 16 A02).
+// NEVER read on the checkout path, so no performance target. All
+// SQL is parameterized.
 public sealed class AdminAccessControlRepository
 {
     private readonly string _connectionString;

@@ -6,9 +6,9 @@ using Dormetor.Domain.Ports;
 
 namespace Dormetor.Data;
 
-// Dapper implementation of IAdminUserAuthRepository. Table: AdminUserAuth (spec 04). Per-CashierId
-// admin-only credential store (spec 13; spec 14). Admin sign-in is a low-frequency configuration
-// path, NOT the checkout hot path, so no Web API performance target (spec 12).
+// Dapper implementation of IAdminUserAuthRepository. Table: AdminUserAuth. Per-CashierId
+// admin-only credential store. Admin sign-in is a low-frequency configuration
+// path, NOT the checkout hot path, so no performance target.
 public sealed class AdminUserAuthRepository : IAdminUserAuthRepository
 {
     private readonly string _connectionString;
@@ -37,7 +37,7 @@ public sealed class AdminUserAuthRepository : IAdminUserAuthRepository
             new { cashierId, hash = passwordHash.Hash, salt = passwordHash.Salt, iterations = passwordHash.Iterations, now });
     }
 
-    // A password change is the authoritative clear of a lockout (spec 13): reset the attempt
+    // A password change is the authoritative clear of a lockout: reset the attempt
     // counter and any lockout.
     public void UpdatePassword(int cashierId, AdminPasswordHash passwordHash, DateTime now)
     {
@@ -78,7 +78,7 @@ public sealed class AdminUserAuthRepository : IAdminUserAuthRepository
 
     // Count one failed sign-in. The new count and lockout are computed against the freshly-read
     // FailedAttempts (not the app-cached count), so two concurrent wrong-password attempts against
-    // a row with 4 failures yield 6 failures and a lockout-trigger transition (spec 13; spec 14).
+    // a row with 4 failures yield 6 failures and a lockout-trigger transition.
     // A single statement counts, decides, and writes atomically with no race window.
     public AdminLockoutState RecordFailedAttempt(int cashierId, DateTime now)
     {

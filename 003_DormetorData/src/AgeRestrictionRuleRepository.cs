@@ -7,8 +7,8 @@ using Dormetor.Domain.Ports;
 
 namespace Dormetor.Data;
 
-// Dapper implementation of IAgeRestrictionRuleRepository. Table: AgeRestrictionRule (spec 04).
-// Age-restriction configuration path, NOT the Web API checkout hot path (spec 12).
+// Dapper implementation of IAgeRestrictionRuleRepository. Table: AgeRestrictionRule.
+// Age-restriction configuration path, NOT the checkout hot path.
 public sealed class AgeRestrictionRuleRepository : IAgeRestrictionRuleRepository
 {
     private readonly string _connectionString;

@@ -7,9 +7,9 @@ using Dormetor.Domain.Ports;
 
 namespace Dormetor.Data;
 
-// Dapper implementation of IAgeVerificationAuditLogRepository. Table: AgeVerificationAuditLog (spec
-// 04). Append-only log of minor-restricted sale attempts (spec 17 M029; spec 12 Layer 1). This is not
-// the Web API checkout hot path, so no Web API performance target.
+// Dapper implementation of IAgeVerificationAuditLogRepository. Table: AgeVerificationAuditLog.
+// Append-only log of minor-restricted sale attempts. This is not
+// the checkout hot path, so no performance target.
 public sealed class AgeVerificationAuditLogRepository : IAgeVerificationAuditLogRepository
 {
     private readonly string _connectionString;

@@ -5,8 +5,8 @@ using Dormetor.Domain.Ports;
 
 namespace Dormetor.Data;
 
-// Dapper implementation of ICustomRedemptionRepository. Table: CustomRedemption (spec 04). Append-only
-// redemption log; Web API checkout fulfillment path (spec 12).
+// Dapper implementation of ICustomRedemptionRepository. Table: CustomRedemption. Append-only
+// redemption log; checkout fulfillment path.
 public sealed class CustomRedemptionRepository : ICustomRedemptionRepository
 {
     private readonly string _connectionString;

@@ -6,7 +6,7 @@ using Dormetor.Domain.Ports;
 namespace Dormetor.Data;
 
 // Dapper implementation of ICustomRedemptionSettingsRepository. Configuration-only path; uses the
-// JsonStringList helper shared with the other repositories in this library (spec 04, spec 12).
+// JsonStringList helper shared with the other repositories in this library.
 public sealed class CustomRedemptionSettingsRepository : ICustomRedemptionSettingsRepository
 {
     private readonly string _connectionString;
