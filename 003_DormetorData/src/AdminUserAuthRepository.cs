@@ -99,7 +99,7 @@ public sealed class AdminUserAuthRepository : IAdminUserAuthRepository
             new
             {
                 cashierId,
-                maxAttempts = 5,
+                maxAttempts = AdminLockoutPolicy.MaxFailedAttempts,
                 lockedUntilCandidate
             });
         return new AdminLockoutState(row.FailedAttempts, row.LockedUntil);
