@@ -55,7 +55,7 @@ public sealed class PosCatalogAdapter
         using var connection = new SqlConnection(connectionString);
         // Dapper expands the IN list into one parameter per code; batches of 900 keep each command
         // under SQL Server's limit of 2100 parameters.
-        foreach (var batch in SqlParameterBatch.Batches(upcs, 900))
+        foreach (var batch in SqlParameterBatch.Batches(upcs))
         {
             // Rows without a department are left out, so a code present in the table can still be
             // absent from the result.
@@ -117,7 +117,7 @@ public sealed class PosCatalogAdapter
         var itemTable = QuoteIdentifier(itemTableName);
         using var connection = new SqlConnection(connectionString);
 
-        foreach (var batch in SqlParameterBatch.Batches(upcs, 900))
+        foreach (var batch in SqlParameterBatch.Batches(upcs))
         {
             var rows = connection.Query<ItemRow>(
                 $"SELECT ItemLookupCode, ID AS Id, Description, DepartmentID, CategoryID FROM {itemTable} WHERE ItemLookupCode IN @upcs",

@@ -47,7 +47,7 @@ public sealed class ScanDataManualProductRepository
         using var connection = new SqlConnection(_connectionString);
         // Dapper expands the list into one parameter per UPC, and SQL Server allows about 2100
         // parameters, so 900 per batch stays well under it.
-        foreach (var batch in SqlParameterBatch.Batches(upcs, 900))
+        foreach (var batch in SqlParameterBatch.Batches(upcs))
         {
             foreach (var row in connection.Query<ScanDataManualProduct>(
                          """

@@ -88,7 +88,7 @@ public sealed class TobaccoProductResolver
     {
       // Parameters are sent in batches of 900 so each IN list stays below the SQL Server limit on
       // parameters per command.
-      foreach (var batch in SqlParameterBatch.Batches(byLookupKey.Keys, 900))
+      foreach (var batch in SqlParameterBatch.Batches(byLookupKey.Keys))
       {
         var matches = connection.Query<TalrizoCacheRow>(
           "SELECT Upc, SkuGuid, SkuName, Uom, ConversionFactor, OperatingCompany, LoyaltyPromotionCode FROM TalrizoPricingCache WHERE Upc IN @upcs",
@@ -155,7 +155,7 @@ public sealed class TobaccoProductResolver
 
     var byLookupKey = BuildLookupKeyMap(upcs);
     var matches = new List<TobaccoCatalogCacheEntry>();
-    foreach (var batch in SqlParameterBatch.Batches(byLookupKey.Keys, 900))
+    foreach (var batch in SqlParameterBatch.Batches(byLookupKey.Keys))
     {
       matches.AddRange(await _catalogClient.LookupAsync(licenseServerBaseUrl, batch));
     }
