@@ -14,13 +14,13 @@ namespace Dormetor.Data.Talrizo
         {
             // Every allowance list is flattened across each company's requests and kept by operating
             // company, so the lookups below match on SKU GUID within the product's own company.
-            var perUnitByUpc = snapshot.PricePromotions
+            var perUnitByCompany = snapshot.PricePromotions
                 .SelectMany(r => (r.Result.PerUnitAllowances ?? Array.Empty<TalrizoPerUnitAllowanceDto>()).Select(a => (r.OperatingCompany, a)))
                 .ToLookup(x => x.OperatingCompany, x => x.a);
-            var otherByUpc = snapshot.PricePromotions
+            var otherByCompany = snapshot.PricePromotions
                 .SelectMany(r => (r.Result.OtherAllowances ?? Array.Empty<TalrizoOtherAllowanceDto>()).Select(a => (r.OperatingCompany, a)))
                 .ToLookup(x => x.OperatingCompany, x => x.a);
-            var loyaltyByUpc = snapshot.LoyaltyFundAllowances
+            var loyaltyByCompany = snapshot.LoyaltyFundAllowances
                 .SelectMany(r => (r.Result.LoyaltyAllowances ?? Array.Empty<TalrizoLoyaltyAllowanceDto>()).Select(a => (r.OperatingCompany, a)))
                 .ToLookup(x => x.OperatingCompany, x => x.a);
 
@@ -68,9 +68,9 @@ namespace Dormetor.Data.Talrizo
 
                     // Takes the first allowance whose SKU list holds this GUID; later matches for
                     // the same SKU are ignored.
-                    var perUnit = FindBySkuGuid(perUnitByUpc[operatingCompany], a => a.SKUGUID, product.SKUGUID);
-                    var other = FindBySkuGuid(otherByUpc[operatingCompany], a => a.SKUGUID, product.SKUGUID);
-                    var loyalty = FindBySkuGuid(loyaltyByUpc[operatingCompany], a => a.SKUGUID, product.SKUGUID);
+                    var perUnit = FindBySkuGuid(perUnitByCompany[operatingCompany], a => a.SKUGUID, product.SKUGUID);
+                    var other = FindBySkuGuid(otherByCompany[operatingCompany], a => a.SKUGUID, product.SKUGUID);
+                    var loyalty = FindBySkuGuid(loyaltyByCompany[operatingCompany], a => a.SKUGUID, product.SKUGUID);
 
                     var packings = product.Packings ?? Array.Empty<TalrizoPackingDto>();
                     // Computed once per product because parent links only ever point to packings
