@@ -167,11 +167,11 @@ namespace Dormetor.Data.Talrizo
                 // Equal factors are never parent and child, so two packings sharing a factor both
                 // point at the next larger one.
                 var strictlyLarger = withFactors.Where(sibling => sibling.Cf > packing.Cf);
-                var child = strictlyLarger.OrderBy(sibling => sibling.Cf).FirstOrDefault();
-                if (child.Upc is null) continue;
+                var parent = strictlyLarger.OrderBy(sibling => sibling.Cf).FirstOrDefault();
+                if (parent.Upc is null) continue;
                 // Child quantity is parent factor over own factor, e.g. 10 / 1 = 10; it can be
                 // fractional when factors do not divide evenly.
-                result[packing.Upc] = (child.Upc, child.Cf / packing.Cf);
+                result[packing.Upc] = (parent.Upc, parent.Cf / packing.Cf);
             }
 
             return result;
