@@ -94,11 +94,11 @@ public sealed class PosCatalogAdapter
         // A null, empty or all-space term becomes a null parameter, which makes the filter match
         // every active item (up to 100).
         var term = searchTerm?.Trim();
-        var prefix = string.IsNullOrEmpty(term) ? null : term;
+        var filter = string.IsNullOrEmpty(term) ? null : term;
         // Wraps the term for a contains match, so "12" becomes "%12%". Any % or _ typed by the
         // user still acts as a wildcard.
-        var like = prefix is null ? null : $"%{prefix}%";
-        return connection.Query<CatalogEntry>(sql, new { term = prefix, likeTerm = like }).ToList();
+        var like = filter is null ? null : $"%{filter}%";
+        return connection.Query<CatalogEntry>(sql, new { term = filter, likeTerm = like }).ToList();
     }
 
     public IReadOnlyDictionary<string, PosItemLookupResult> GetItemsByLookupCodes(
