@@ -113,12 +113,11 @@ public sealed class TobaccoProductResolver
 
           // A missing or non-positive conversion factor falls back to 1, so a zero never reaches
           // the reported unit counts.
-          var conversionFactor = match.ConversionFactor;
           resolved[requestedUpc] = new ResolvedTobaccoProduct(
             match.SkuGuid ?? requestedUpc,
             string.IsNullOrWhiteSpace(match.SkuName) ? requestedUpc : match.SkuName!,
             string.IsNullOrWhiteSpace(match.Uom) ? "Each" : match.Uom!,
-            (conversionFactor is { } factor && factor > 0m) ? factor : 1m,
+            (match.ConversionFactor is { } factor && factor > 0m) ? factor : 1m,
             manufacturerName,
             TalrizoOperatingCompanyInfo.GetCategoryCode(match.OperatingCompany) ?? "TOBACCO",
             TobaccoResolutionTier.TalrizoCache,
