@@ -127,8 +127,8 @@ namespace Dormetor.Admin
 
         public static async Task<ScanDataAutoUploadResult> RunAutoUploadAsync(string connectionString)
         {
-            var extensionSettings = new ScanDataExtensionSettingsRepository(connectionString).GetEnabled();
-            if (!extensionSettings)
+            var extensionEnabled = new ScanDataExtensionSettingsRepository(connectionString).GetEnabled();
+            if (!extensionEnabled)
             {
                 return new ScanDataAutoUploadResult(false, "Skipped: Scan Data extension is not enabled.");
             }
