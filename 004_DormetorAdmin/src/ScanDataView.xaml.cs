@@ -303,10 +303,10 @@ public partial class ScanDataView : UserControl
     {
         var length = ManualProductDescriptionBox.Text.Length;
         // The 31-character limit only changes the counter's colour. It does not block saving.
-        ManualProductDescriptionCounterText.Foreground = length > 31
+        ManualProductDescriptionCounterText.Foreground = length > ScanDataFileWriter.MaxSkuDescriptionLength
             ? (System.Windows.Media.Brush)FindResource("DangerBrush")
             : (System.Windows.Media.Brush)FindResource("TextSecondaryBrush");
-        ManualProductDescriptionCounterText.Text = $"{length}/{31} characters";
+        ManualProductDescriptionCounterText.Text = $"{length}/{ScanDataFileWriter.MaxSkuDescriptionLength} characters";
     }
 
     private int? _selectedManualProductDepartmentId;

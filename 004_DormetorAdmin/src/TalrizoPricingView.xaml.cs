@@ -556,8 +556,8 @@ public partial class TalrizoPricingView : UserControl
                     // The note is only informational; truncation itself is left to InsertItem. For
                     // example, a 34-character name is listed as "UPC (name truncated to 30
                     // chars)".
-                    createdUpcs.Add(row.SkuName.Length > 30
-                        ? $"{row.Upc} (name truncated to 30 chars)"
+                    createdUpcs.Add(row.SkuName.Length > PosItemWriteAdapter.MaxDescriptionLength
+                        ? $"{row.Upc} (name truncated to {PosItemWriteAdapter.MaxDescriptionLength} chars)"
                         : row.Upc);
                 }
 
