@@ -124,7 +124,7 @@ public partial class MainWindow : Window
         }
 
         // Leaving an editor always returns to the list it came from; a save also reloads that list.
-        var (rewardSaved, rewardCancelled) = Sub(_rewardsView, _rewardsView.Refresh);
+        var (rewardSaved, rewardCancelled) = ReturnTo(_rewardsView, _rewardsView.Refresh);
         _rewardsView.EditRequested += (_, existing) =>
         {
             _rewardEditView.BeginEdit(existing);
@@ -133,7 +133,7 @@ public partial class MainWindow : Window
         _rewardEditView.Saved += rewardSaved;
         _rewardEditView.Cancelled += rewardCancelled;
 
-        var (ruleSaved, ruleCancelled) = Sub(_underCostRulesView, _underCostRulesView.Refresh);
+        var (ruleSaved, ruleCancelled) = ReturnTo(_underCostRulesView, _underCostRulesView.Refresh);
         _underCostRulesView.EditRequested += (_, existing) =>
         {
             _underCostRuleEditView.BeginEdit(existing);
@@ -142,7 +142,7 @@ public partial class MainWindow : Window
         _underCostRuleEditView.Saved += ruleSaved;
         _underCostRuleEditView.Cancelled += ruleCancelled;
 
-        var (earnRuleSaved, earnRuleCancelled) = Sub(_earnRulesView, _earnRulesView.Refresh);
+        var (earnRuleSaved, earnRuleCancelled) = ReturnTo(_earnRulesView, _earnRulesView.Refresh);
         _earnRulesView.EditRequested += (_, existing) =>
         {
             _earnRuleEditView.BeginEdit(existing);
@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         _earnRuleEditView.Saved += earnRuleSaved;
         _earnRuleEditView.Cancelled += earnRuleCancelled;
 
-        var (ageRuleSaved, ageRuleCancelled) = Sub(_ageRestrictionRulesView, _ageRestrictionRulesView.Refresh);
+        var (ageRuleSaved, ageRuleCancelled) = ReturnTo(_ageRestrictionRulesView, _ageRestrictionRulesView.Refresh);
         _ageRestrictionRulesView.EditRequested += (_, existing) =>
         {
             _ageRestrictionRuleEditView.BeginEdit(existing);
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
 
         // Both member editors share these handlers. Either one returning reloads only the member
         // currently shown, not the whole lookup.
-        var (memberSubSaved, memberSubCancelled) = Sub(_membersView, _membersView.RefreshCurrentMember);
+        var (memberSubSaved, memberSubCancelled) = ReturnTo(_membersView, _membersView.RefreshCurrentMember);
         _membersView.AdjustPointsRequested += (_, request) =>
         {
             _pointsAdjustmentView.BeginAdjust(request.AccountNumber, request.MemberSummary, request.CurrentBalance);
@@ -550,7 +550,7 @@ public partial class MainWindow : Window
     /// before swapping the page back, so the list is current when shown. Cancelled only swaps back,
     /// without a reload.
     /// </summary>
-    private (System.EventHandler SavedHandler, System.EventHandler CancelledHandler) Sub(UIElement page, System.Action refresh) =>
+    private (System.EventHandler SavedHandler, System.EventHandler CancelledHandler) ReturnTo(UIElement page, System.Action refresh) =>
         (
             (_, _) => { refresh(); ContentHost.Content = page; },
             (_, _) => { ContentHost.Content = page; }
