@@ -319,7 +319,7 @@ namespace Dormetor.Admin
                 // of creating a new one. The With* calls below then set eligibility, reward
                 // products, stacking and the enabled flag from the form. For those fields, the
                 // form values are what get saved.
-                reward = ReplaceIdentity(_existing, name, rewardType, pointsRequired, percentValue, dollarValue, maximumDiscountValue, buyQuantity, getQuantity, minimumPurchaseAmount, usageLimitPerMember, usageLimitGlobal, usageLimitPerDay, expirationDate, activeFrom, activeTo);
+                reward = ReplaceEditableFields(_existing, name, rewardType, pointsRequired, percentValue, dollarValue, maximumDiscountValue, buyQuantity, getQuantity, minimumPurchaseAmount, usageLimitPerMember, usageLimitGlobal, usageLimitPerDay, expirationDate, activeFrom, activeTo);
             }
 
             // Apply scope/product mapping and stacking settings through the With* helpers.
@@ -422,7 +422,7 @@ namespace Dormetor.Admin
         // When editing an existing reward, rebuild it from its persisted state and replace the
         // editable fields. Keeps the existing Id, enabled flag, stacking and eligibility lists,
         // which a fresh Reward.Create would otherwise wipe out.
-        private static Reward ReplaceIdentity(
+        private static Reward ReplaceEditableFields(
             Reward existing,
             string name,
             string rewardType,
