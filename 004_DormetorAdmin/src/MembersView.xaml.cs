@@ -188,7 +188,7 @@ public partial class MembersView : UserControl
 
             LoadLedger(_currentAccountNumber);
 
-            // The buttons are enabled only for users with full CustomerManagement rights.
+            // The buttons are enabled only for users with full Members rights.
             var canWrite = AdminSession.HasFull(FeatureKey.Members);
             AdjustPointsButton.IsEnabled = canWrite;
             EditCustomerButton.IsEnabled = canWrite;

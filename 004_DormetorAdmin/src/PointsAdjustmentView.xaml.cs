@@ -18,7 +18,7 @@ public partial class PointsAdjustmentView : UserControl
 
     /// <summary>
     /// Resets both inputs and any error left from the last use. Save stays off for users without
-    /// full CustomerManagement rights.
+    /// full Members rights.
     /// </summary>
     public void BeginAdjust(string accountNumber, string memberSummary, int currentBalance)
     {

@@ -32,7 +32,7 @@ namespace Dormetor.Admin
         {
             _existing = existing;
             Footer.ErrorMessage = "";
-            // Without full Pricing rights the form still opens, but with Save disabled.
+            // Without full UnderCostRules rights the form still opens, but with Save disabled.
             Footer.SaveEnabled = AdminSession.HasFull(FeatureKey.UnderCostRules);
 
             if (existing is null)
