@@ -43,7 +43,6 @@ internal sealed class TrayHost : IDisposable
     private bool _tickRunning;
 
     private TrayHost(Mutex mutex)
-        : base()
     {
         _mutex = mutex;
         ContextMenuStrip menu = new();
