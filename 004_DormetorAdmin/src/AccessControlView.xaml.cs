@@ -109,7 +109,7 @@ public partial class AccessControlView : UserControl
         if (_suppressEvents || ConfiguredRolesGrid.SelectedItem is not AdminRoleAccessRecord selected) return;
         // Role names are matched case-insensitively because the selector's list is deduplicated
         // that way and may hold RMH's spelling of a configured name.
-        RoleSelector.SelectedItem = ((System.Collections.IEnumerable?)RoleSelector.ItemsSource)?
+        RoleSelector.SelectedItem = RoleSelector.ItemsSource?
             .Cast<string>().FirstOrDefault(n => string.Equals(n, selected.RoleName, StringComparison.OrdinalIgnoreCase));
     }
 
