@@ -222,10 +222,10 @@ namespace Dormetor.Admin
                 {
                     lockoutState = AdminLockoutPolicy.RecordFailure(existingAuth.FailedAttempts, nowUtc);
                 }
-                // The text assumes 5 attempts and a 15-minute lock. Keep it in step with
+                // The text assumes a 15-minute lock. Keep it in step with
                 // AdminLockoutPolicy. Example: after 3 failures it shows "2 attempt(s) remaining".
                 StatusText.Text = lockoutState.LockedUntil is null
-                    ? $"Incorrect password. {5 - lockoutState.FailedAttempts} attempt(s) remaining before lockout."
+                    ? $"Incorrect password. {AdminLockoutPolicy.MaxFailedAttempts - lockoutState.FailedAttempts} attempt(s) remaining before lockout."
                     : "Incorrect password. This account is now locked for 15 minutes.";
                 PasswordBox.Password = "";
                 return;
