@@ -23,7 +23,7 @@ namespace Dormetor.Admin
         {
             _existing = existing;
             Footer.ErrorMessage = "";
-            // Without full Security access the form still opens, but Save is disabled.
+            // Without full AgeRestrictionRules access the form still opens, but Save is disabled.
             Footer.SaveEnabled = AdminSession.HasFull(FeatureKey.AgeRestrictionRules);
 
             if (existing is null)

@@ -1,20 +1,17 @@
-using Dormetor.Data;
-using Dormetor.Domain;
-
 namespace Dormetor.Admin
 {
     /// <summary>
-    /// The three catalog shapes the import dialogs operate on.
+    /// The three catalog shapes the catalog picker operates on.
     /// </summary>
     public enum CatalogKind
     {
-        /// <summary>A <see cref="PosItem"/> import.</summary>
+        /// <summary>A POS item.</summary>
         Item,
 
-        /// <summary>A <see cref="PosDepartment"/> import.</summary>
+        /// <summary>A POS department.</summary>
         Department,
 
-        /// <summary>A <see cref="PosCategory"/> import.</summary>
+        /// <summary>A POS category.</summary>
         Category
     }
 }

@@ -132,7 +132,7 @@ namespace Dormetor.Admin
 
         private void Footer_Save(object sender, RoutedEventArgs e)
         {
-            // Save is disabled in BeginEdit for users without full Earning access, but the check
+            // Save is disabled in BeginEdit for users without full EarnRules access, but the check
             // is repeated here at the moment of saving.
             if (!AdminSession.RequireFull(FeatureKey.EarnRules))
             {
