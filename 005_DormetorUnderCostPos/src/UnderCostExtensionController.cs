@@ -621,7 +621,7 @@ namespace Dormetor.UnderCost.Pos
                 dialog.ShowDialog(reasonPicker);
                 // Closing or cancelling the picker denies the override, just as a failed login
                 // does.
-                if (!(dialog.DialogResult is bool true_) || !true_)
+                if (!(dialog.DialogResult is bool accepted) || !accepted)
                 {
                     return false;
                 }
