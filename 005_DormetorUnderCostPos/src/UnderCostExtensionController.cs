@@ -649,7 +649,7 @@ namespace Dormetor.UnderCost.Pos
         {
             // Returns an empty list when there is no transaction, so the gate's loop simply does
             // nothing.
-            var lines = new List<(string, string, string, decimal, int, bool)>();
+            var lines = new List<(string ItemId, string DepartmentId, string CategoryId, decimal UnitPrice, int Quantity, bool IsCustomerDiscount)>();
             if (_transaction == null)
             {
                 return lines;
