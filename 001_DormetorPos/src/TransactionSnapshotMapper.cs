@@ -9,8 +9,8 @@ namespace Dormetor.Pos
     /// </summary>
     public static class TransactionSnapshotMapper
     {
-        public static TransactionSnapshot Map(IReadOnlyList<(string Id, string Desc, string Cat, decimal Qty, decimal Ext)> lines)
+        public static TransactionSnapshot Map(IReadOnlyList<(string ProductId, string DepartmentId, string CategoryId, decimal UnitPrice, decimal Quantity)> lines)
             => new TransactionSnapshot(
-                lines.Select(l => new TransactionLineItem(l.Id, l.Desc, l.Cat, l.Qty, l.Ext)).ToList());
+                lines.Select(l => new TransactionLineItem(l.ProductId, l.DepartmentId, l.CategoryId, l.UnitPrice, l.Quantity)).ToList());
     }
 }
