@@ -1291,7 +1291,7 @@ INSERT INTO [CustomButtons]
                 var fullSnapshot = TransactionSnapshotMapper.Map(lineItems);
                 // Zero-priced lines are left out of earning only. Reward qualification below still
                 // sees every line.
-                var earningLines = lineItems.Where(l => l.Item4 != 0m).ToList(); // zero-priced items don't earn
+                var earningLines = lineItems.Where(l => l.UnitPrice != 0m).ToList(); // zero-priced items don't earn
                 var earningSnapshot = TransactionSnapshotMapper.Map(earningLines);
                 var now = DateTimeOffset.Now;
                 var earningResult = PointsEarningCalculator.Calculate(earningSnapshot, _earnRuleRepository.GetActiveAsOf(now), now);
@@ -1376,12 +1376,11 @@ INSERT INTO [CustomButtons]
         }
 
         /// <summary>
-        /// Tuple order is lookup code, department, category, effective price, quantity. Item4 is
-        /// the price.
+        /// Tuple order is lookup code, department, category, effective price, quantity.
         /// </summary>
-        private List<ValueTuple<string, string, string, decimal, decimal>> BuildCurrentTransactionLines()
+        private List<(string ProductId, string DepartmentId, string CategoryId, decimal UnitPrice, decimal Quantity)> BuildCurrentTransactionLines()
         {
-            var lines = new List<ValueTuple<string, string, string, decimal, decimal>>();
+            var lines = new List<(string ProductId, string DepartmentId, string CategoryId, decimal UnitPrice, decimal Quantity)>();
             if (_transaction is null)
             {
                 return lines;
@@ -1400,9 +1399,9 @@ INSERT INTO [CustomButtons]
             return lines;
         }
 
-        private IReadOnlyList<ValueTuple<string, object>> BuildRealLineLookup()
+        private IReadOnlyList<(string ProductId, object Line)> BuildRealLineLookup()
         {
-            var lookup = new List<ValueTuple<string, object>>();
+            var lookup = new List<(string ProductId, object Line)>();
             if (_transaction is null)
             {
                 return lookup;
@@ -1506,7 +1505,7 @@ INSERT INTO [CustomButtons]
                 // Free-item reward: add the reward product when it is not already in the basket.
                 var targetProductId = reward.RewardProductIds[0];
                 var existingLines = BuildCurrentTransactionLines();
-                if (!existingLines.Any(l => l.Item1 == targetProductId))
+                if (!existingLines.Any(l => l.ProductId == targetProductId))
                 {
                     _transaction!.TransactionItem_Add(targetProductId, 1);
                 }
@@ -1549,7 +1548,7 @@ INSERT INTO [CustomButtons]
             // Lines of a non-free-item reward are set to false rather than left alone.
             foreach (var binding in bindings)
             {
-                ((ITransactionItem)binding.Item1).IsCustomerDiscount = isFreeItem;
+                ((ITransactionItem)binding.Line).IsCustomerDiscount = isFreeItem;
             }
 
             // The result is kept so the same amounts can be reversed on customer clear or debited
@@ -1814,7 +1813,7 @@ INSERT INTO [CustomButtons]
             {
                 // The lookup is keyed by ItemLookupCode. Of two lines with the same code the first
                 // is kept: it is the one that was in the basket when the reward was applied.
-                var lineLookup = BuildRealLineLookup().GroupBy(l => l.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
+                var lineLookup = BuildRealLineLookup().GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.First().Line);
                 var postedReasonCode = ResolveDiscountReasonCode();
                 foreach (var pending in _pendingRedemptions)
                 {
@@ -1869,7 +1868,7 @@ INSERT INTO [CustomButtons]
             {
                 // Keyed by ItemLookupCode, the same as for rewards, so the same duplicate-code
                 // rule applies.
-                var lineLookup = BuildRealLineLookup().GroupBy(l => l.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
+                var lineLookup = BuildRealLineLookup().GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.First().Line);
                 var postedReasonCode = ResolveDiscountReasonCode();
                 foreach (var pending in _pendingCustomRedemptions)
                 {
