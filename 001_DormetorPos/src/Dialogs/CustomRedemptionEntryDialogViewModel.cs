@@ -230,7 +230,7 @@ namespace Dormetor.Pos.Dialogs
             {
                 return new CustomRedemptionRequest(scope, value, pointsToUse, null, null, 0);
             }
-            decimal extendedPrice = scope == CustomRedemptionScope.EntireQuantity
+            decimal quantity = scope == CustomRedemptionScope.EntireQuantity
                 ? SelectedItem.Quantity
                 : 1m;
             return new CustomRedemptionRequest(
@@ -239,7 +239,7 @@ namespace Dormetor.Pos.Dialogs
                 pointsToUse,
                 SelectedItem.ProductId,
                 SelectedItem.Description,
-                extendedPrice);
+                quantity);
         }
 
         /// <summary>The cart lines offered in the item picker.</summary>
