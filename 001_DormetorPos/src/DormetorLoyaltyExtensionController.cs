@@ -253,7 +253,7 @@ namespace Dormetor.Pos
                     typeof(DormetorLoyaltyExtensionController).Assembly.GetName().Version,
                     "https://license.vendor.example",
                     IsUpdateBusy,
-                    (Action<string>)Log,
+                    Log,
                     () => new Dormetor.Data.ScanData.ScanDataExtensionSettingsRepository(_connectionString).GetEnabled()));
             }
             catch (Exception ex)
