@@ -61,7 +61,7 @@ namespace Dormetor.Pos
         private readonly CustomerInfoPanelView _panelView = new CustomerInfoPanelView();
         private readonly List<PendingRedemption> _pendingRedemptions = new List<PendingRedemption>();
         private readonly List<PendingCustomRedemption> _pendingCustomRedemptions = new List<PendingCustomRedemption>();
-        private ValueTuple<int, TransactionType>? _lastCommittedTransaction;
+        private (int, TransactionType)? _lastCommittedTransaction;
         private static readonly TimeSpan LicenseRefreshInterval = TimeSpan.FromHours(6);
         private static readonly TimeSpan LicenseFirstRefreshDelay = TimeSpan.FromMinutes(1);
         private LicenseGate? _licenseGate;
@@ -1390,7 +1390,7 @@ INSERT INTO [CustomButtons]
                 // Department and category are null for lines that have no Item.
                 var itemDepartmentId = txItem.Item?.DepartmentID.ToString();
                 var itemCategoryId = txItem.Item?.CategoryID.ToString();
-                lines.Add(new ValueTuple<string, string, string, decimal, decimal>(
+                lines.Add((
                     txItem.ItemLookupCode,
                     itemDepartmentId, itemCategoryId,
                     txItem.EffectivePrice,
@@ -1409,7 +1409,7 @@ INSERT INTO [CustomButtons]
             // Every line is included, so a code that appears twice yields two entries.
             foreach (var txItem in _transaction.TransactionItemCollection)
             {
-                lookup.Add(new ValueTuple<string, object>(txItem.ItemLookupCode, txItem));
+                lookup.Add((txItem.ItemLookupCode, txItem));
             }
             return lookup;
         }
