@@ -3,9 +3,8 @@ using Dormetor.Domain;
 namespace Dormetor.Pos
 {
     /// <summary>
-    /// Holds a resolved Custom-type redemption with its cost already determined by the server.
-    /// The discount is applied in <see cref="LoyaltyPosExtension.AdjustLineItems"/> using the
-    /// real cost from <see cref="RedemptionResult.PointsUsed"/> instead of the catalog placeholder.
+    /// Holds a custom redemption whose discount is already applied to the sale, so it can be
+    /// reversed on customer clear or recorded with its points on post.
     /// </summary>
     public sealed class PendingCustomRedemption
     {
@@ -16,10 +15,9 @@ namespace Dormetor.Pos
         public RedemptionResult Result { get; }
 
         /// <summary>
-        /// The cashier who authorized THIS redemption — set only when that authorization is genuinely
-        /// distinct from the person who opened the transaction. <c>null</c> means the transaction
-        /// rang itself, and the sale is attributed to its <see cref="Transaction.CashierId"/> just
-        /// like routine sales.
+        /// The cashier who authorized THIS redemption. <c>null</c> means the transaction rang
+        /// itself, and the sale is attributed to the transaction's own cashier just like routine
+        /// sales.
         /// </summary>
         public string AuthorizingCashierId { get; }
 

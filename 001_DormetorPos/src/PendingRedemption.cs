@@ -3,7 +3,7 @@ using Dormetor.Domain;
 namespace Dormetor.Pos
 {
     /// <summary>
-    /// A resolved redemption queued for the next sale's adjust pass.
+    /// A redemption whose discount is already applied to the sale, kept until customer clear or post.
     /// </summary>
     public sealed class PendingRedemption
     {
@@ -11,8 +11,8 @@ namespace Dormetor.Pos
         public RedemptionResult Result { get; }
 
         /// <summary>
-        /// Arguments are stored unchecked, so a null reward or result is only found when the adjust
-        /// pass reads it.
+        /// Arguments are stored unchecked, so a null reward or result is only found when customer
+        /// clear or post reads it.
         /// </summary>
         public PendingRedemption(Reward reward, RedemptionResult result)
         {
